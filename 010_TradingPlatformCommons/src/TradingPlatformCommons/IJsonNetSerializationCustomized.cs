@@ -1,0 +1,7 @@
+namespace TradingPlatformCommons
+{
+	public interface IJsonNetSerializationCustomized
+	{
+		string CustomizedSerialize();
+	}
+}

@@ -1,0 +1,37 @@
+using System.Diagnostics;
+using Microsoft.Win32;
+
+namespace PrerequisiteSetup
+{
+	static class VCRedis2010
+	{
+		static void Main(string[] args)
+		{
+			const int requiredBld = 40219;
+
+			var vs2010install = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\WOW6432Node\Microsoft\VisualStudio\10.0\VC\Runtimes\x86", "Bld", null);
+			var vs2010redist = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\WOW6432Node\Microsoft\VisualStudio\10.0\VC\VCRedist\x86", "Bld", null);
+
+			if (vs2010install is int && (int)vs2010install >= requiredBld)
+			{
+				return;
+			}
+			if (vs2010redist is int && (int)vs2010redist >= requiredBld)
+			{
+				return;
+			}
+
+			Process process = new Process
+			{
+				StartInfo =
+				{
+					FileName = "vcredist_2010_x86.exe",
+					Verb = "runas",
+				}
+			};
+
+			process.Start();
+			process.WaitForExit();
+		}
+	}
+}
