@@ -13,6 +13,7 @@ namespace TradingPlatformCommons
 {
     public enum LogLevel
     {
+        All = 0,
         TRACE = 1,
         DEBUG = 2,
         INFO = 3,

@@ -65,8 +65,8 @@ namespace LanverelClient_CN
 
             try
             {
-                var logPath = string.Format("{0}\\{1}\\Logs\\MT", Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), Constants.AppdataFolder);
-                var fileaccesspath = string.Format("{0}\\{1}\\Logs\\FileAccessLogs", Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), Constants.AppdataFolder);
+                var logPath = string.Format("{0}/{1}/Logs/MT", Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), Constants.AppdataFolder);
+                var fileaccesspath = string.Format("{0}/{1}/Logs/FileAccessLogs", Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), Constants.AppdataFolder);
                 if (!Directory.Exists(logPath))
                 {
                     Directory.CreateDirectory(logPath);
@@ -81,13 +81,13 @@ namespace LanverelClient_CN
                     LanverelUtility.AddLogger(sw, LogLevel.All, true, false);
                     Trace.Listeners.Add(new TextWriterTraceListener(LanverelUtility.LogTextWriter));
                 }
-                var appData = string.Format("{0}\\{1}", Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), Constants.AppdataFolder);
-                var appSubfolders = string.Format("{0}\\{1}\\Logs", Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), Constants.AppdataFolder);
+                var appData = string.Format("{0}/{1}", Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), Constants.AppdataFolder);
+                var appSubfolders = string.Format("{0}/{1}/Logs", Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), Constants.AppdataFolder);
                 bool isDirty;
                 AppDataFileAccessLog = new FileAccessLog(fileaccesspath, appData, new string[] { appSubfolders }, out isDirty, "AppData_");
 
                 var exe = AppDomain.CurrentDomain.BaseDirectory;
-                string[] exeSubfolders = new string[] { exe + "\\de", exe + "\\es", exe + "\\ja", exe + "\\ru" };
+                string[] exeSubfolders = new string[] { exe + "de", exe + "es", exe + "ja", exe + "ru" };
                 ExecutableFileAccessLog = new FileAccessLog(fileaccesspath, exe, exeSubfolders, out isDirty, "Executabe_");
             }
             catch (Exception) { }

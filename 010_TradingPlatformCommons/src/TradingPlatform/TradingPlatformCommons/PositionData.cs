@@ -74,8 +74,8 @@ namespace TradingPlatformCommons
         public bool Update(pbOrderInfo orderInfo)
         {
 
-            if (orderInfo.OpenClose != OrderOpenOrClose.CLOSE
-                && orderInfo.OpenClose != OrderOpenOrClose.CLOSETODAY)
+            if (orderInfo.OpenClose != OrderOpenOrClose.Close
+                && orderInfo.OpenClose != OrderOpenOrClose.CloseToday)
             {
                 return false;
             }
@@ -86,9 +86,9 @@ namespace TradingPlatformCommons
             }
 
             int newWorkingLots;
-            if (orderInfo.Status == OrderStates.COMPLETED || orderInfo.Status == OrderStates.CANCELED
-                || orderInfo.Status == OrderStates.Voided || orderInfo.Status == OrderStates.Working
-                || orderInfo.Status == OrderStates.Submitting
+            if (orderInfo.Status == OrderStates.Filled || orderInfo.Status == OrderStates.Cancelled
+                || orderInfo.Status == OrderStates.Rejected || orderInfo.Status == OrderStates.Working
+                || orderInfo.Status == OrderStates.Submitted
                 )
             {
                 newWorkingLots = orderInfo.Lots - orderInfo.AmountFilled;
@@ -152,7 +152,7 @@ namespace TradingPlatformCommons
                 p = CreateNewPosition(cfn, keySide, orderInfo.HedgeFlag, supportCT);
             }
             string text = "[Positions] order update orderID=" + orderInfo.OrderID + " causes such change to " + p.PrintableKey;
-            if (p.SupportCT && orderInfo.OpenClose == OrderOpenOrClose.CLOSETODAY)
+            if (p.SupportCT && orderInfo.OpenClose == OrderOpenOrClose.CloseToday)
             {
                 p.WorkingClosingCTPosition += deltaWorkingLots;
             }
@@ -174,7 +174,7 @@ namespace TradingPlatformCommons
 
             string cfn = fillInfo.ExchangeName + @"\" + fillInfo.ContractName + @"\" + fillInfo.ContractDate;
             OrderSides keySide;
-            if (fillInfo.OpenClose == OrderOpenOrClose.OPEN)
+            if (fillInfo.OpenClose == OrderOpenOrClose.Open)
             {
                 keySide = fillInfo.Side;
             }
@@ -193,26 +193,26 @@ namespace TradingPlatformCommons
 
             if (p.SupportCT)
             {
-                if (fillInfo.OpenClose == OrderOpenOrClose.OPEN)
+                if (fillInfo.OpenClose == OrderOpenOrClose.Open)
                 {
                     p.CTPositionOpened += fillInfo.Lots;
                 }
-                else if (fillInfo.OpenClose == OrderOpenOrClose.CLOSE)
+                else if (fillInfo.OpenClose == OrderOpenOrClose.Close)
                 {
                     p.CPositionOpened -= fillInfo.Lots;
                 }
-                else if (fillInfo.OpenClose == OrderOpenOrClose.CLOSETODAY)
+                else if (fillInfo.OpenClose == OrderOpenOrClose.CloseToday)
                 {
                     p.CTPositionOpened -= fillInfo.Lots;
                 }
             }
             else
             {
-                if (fillInfo.OpenClose == OrderOpenOrClose.OPEN)
+                if (fillInfo.OpenClose == OrderOpenOrClose.Open)
                 {
                     p.CPositionOpened += fillInfo.Lots;
                 }
-                else if (fillInfo.OpenClose == OrderOpenOrClose.CLOSE)
+                else if (fillInfo.OpenClose == OrderOpenOrClose.Close)
                 {
                     p.CPositionOpened -= fillInfo.Lots;
                 }
@@ -235,16 +235,16 @@ namespace TradingPlatformCommons
         public OrderOpenOrClose GetOC(int autoOCMode, OrderOpenOrClose OC, int orderLots, string cfn, PositionType hedgeFlag, OrderSides buyOrSell,
             string orderid, OrderOpenOrClose[] perContractPriority = null)
         {
-            if (autoOCMode == AutoOCMode.DISABLED && OC != OrderOpenOrClose.AUTO)
+            if (autoOCMode == AutoOCMode.DISABLED && OC != OrderOpenOrClose.Auto)
             {
                 return OC;
             }
-            if (autoOCMode == AutoOCMode.MANUAL && OC == OrderOpenOrClose.OPEN)
+            if (autoOCMode == AutoOCMode.MANUAL && OC == OrderOpenOrClose.Open)
             {
-                return OrderOpenOrClose.OPEN;
+                return OrderOpenOrClose.Open;
             }
             // Under the modes other than DISABLED, AUTO OC is the only one that can have auto trades.
-            if (autoOCMode == AutoOCMode.MANUAL && OC == OrderOpenOrClose.AUTO)
+            if (autoOCMode == AutoOCMode.MANUAL && OC == OrderOpenOrClose.Auto)
             {
                 autoOCMode = 1;
             }
@@ -273,27 +273,27 @@ namespace TradingPlatformCommons
 
             if (perContractPriority == null)// The exchange does not support both close and closetoday
             {
-                bool firstCloseCT = autoOCMode == 1 || (autoOCMode == AutoOCMode.MANUAL && OC == OrderOpenOrClose.CLOSETODAY);
+                bool firstCloseCT = autoOCMode == 1 || (autoOCMode == AutoOCMode.MANUAL && OC == OrderOpenOrClose.CloseToday);
                 if (firstCloseCT && closeableCT >= orderLots)
                 {
                     LogText(string.Format(
                         "[Positions] to determine auto oc for orderid={0}, positionkey={1}, Closable={2}, ClosableCT={3}, autoOCMode={4}, OC={5}, orderLots={6}, result={7}", orderid, key, closeable, closeableCT, autoOCMode, OC, orderLots,
-                        OrderOpenOrClose.CLOSETODAY));
-                    return OrderOpenOrClose.CLOSETODAY;
+                        OrderOpenOrClose.CloseToday));
+                    return OrderOpenOrClose.CloseToday;
                 }
                 else if (closeable >= orderLots)
                 {
                     LogText(string.Format(
                         "[Positions] to determine auto oc for orderid={0}, positionkey={1}, Closable={2}, ClosableCT={3}, autoOCMode={4}, OC={5}, orderLots={6}, result={7}", orderid, key, closeable, closeableCT, autoOCMode, OC, orderLots,
-                        OrderOpenOrClose.CLOSE));
-                    return OrderOpenOrClose.CLOSE;
+                        OrderOpenOrClose.Close));
+                    return OrderOpenOrClose.Close;
                 }
                 else
                 {
                     LogText(string.Format(
                         "[Positions] to determine auto oc for orderid={0}, positionkey={1}, Closable={2}, ClosableCT={3}, autoOCMode={4}, OC={5}, orderLots={6}, result={7}", orderid, key, closeable, closeableCT, autoOCMode, OC, orderLots,
-                        OrderOpenOrClose.OPEN));
-                    return OrderOpenOrClose.OPEN;
+                        OrderOpenOrClose.Open));
+                    return OrderOpenOrClose.Open;
                 }
             }
             else
@@ -303,51 +303,51 @@ namespace TradingPlatformCommons
 
                 OrderOpenOrClose result;
                 if (autoOCMode == AutoOCMode.MANUAL
-                    && ((OC == OrderOpenOrClose.CLOSETODAY && closeableCT >= orderLots)
-                        || (OC == OrderOpenOrClose.CLOSE && closeable >= orderLots)))
+                    && ((OC == OrderOpenOrClose.CloseToday && closeableCT >= orderLots)
+                        || (OC == OrderOpenOrClose.Close && closeable >= orderLots)))
                 {
                     result = OC;
                 }
-                else if (high == OrderOpenOrClose.OPEN)
+                else if (high == OrderOpenOrClose.Open)
                 {
-                    result = OrderOpenOrClose.OPEN;
+                    result = OrderOpenOrClose.Open;
                 }
-                else if (high == OrderOpenOrClose.CLOSE)//按开平仓类别决定优先级。 开平： C>CT>O 平开：CT>C>O
+                else if (high == OrderOpenOrClose.Close)//按开平仓类别决定优先级。 开平： C>CT>O 平开：CT>C>O
                 {
                     if (closeable >= orderLots)
                     {
-                        result = OrderOpenOrClose.CLOSE;
+                        result = OrderOpenOrClose.Close;
                     }
-                    else if (medium == OrderOpenOrClose.OPEN)
+                    else if (medium == OrderOpenOrClose.Open)
                     {
-                        result = OrderOpenOrClose.OPEN;
+                        result = OrderOpenOrClose.Open;
                     }
                     else if (closeableCT >= orderLots)
                     {
-                        result = OrderOpenOrClose.CLOSETODAY;
+                        result = OrderOpenOrClose.CloseToday;
                     }
                     else
                     {
-                        result = OrderOpenOrClose.OPEN;
+                        result = OrderOpenOrClose.Open;
                     }
                 }
                 else//CLOSETODAY//按开平仓类别决定优先级。 开平： C>CT>O 平开：CT>C>O
                 {
                     if (closeableCT >= orderLots)
                     {
-                        result = OrderOpenOrClose.CLOSETODAY;
+                        result = OrderOpenOrClose.CloseToday;
                     }
-                    else if (medium == OrderOpenOrClose.OPEN)
+                    else if (medium == OrderOpenOrClose.Open)
                     {
-                        result = OrderOpenOrClose.OPEN;
+                        result = OrderOpenOrClose.Open;
                     }
                     else if (closeable >= orderLots)
                     {
-                        result = OrderOpenOrClose.CLOSE;
+                        result = OrderOpenOrClose.Close;
                     }
                     else
                     {
-                        result = OrderOpenOrClose.OPEN;
+                        result = OrderOpenOrClose.Open;
                     }
                 }
 
