@@ -23,7 +23,7 @@ namespace WlmTrader.Common
         public static int SystemMode;
 
         // seconds between two lines of ResourceMonitorProc
-        public static int ResourceMonitorInterval = 60;
+        public static int ResourceMonitorInterval = 10;
 
         public static void Application_ThreadException(object sender, ThreadExceptionEventArgs e)
         {

@@ -7,26 +7,37 @@ using Xunit;
 
 namespace LanverelTests
 {
+    [Collection("OTC")]
     public class ClientStartTests
     {
         // Starts LanverelClient_CN.exe the way a user does, with its application data in a folder of the test's own.
-        [Fact]
-        public void StartWritesTheLogsAndRecordsFileAccess()
+        static Process StartClient(string arguments, out string appData)
         {
             string home = Path.Combine(Path.GetTempPath(), "lanverel-start-" + Guid.NewGuid().ToString("N"));
-            string appData = Path.Combine(home, "Lanverel");
-            var start = new ProcessStartInfo("mono", "LanverelClient_CN.exe")
+            appData = Path.Combine(home, "Lanverel");
+            var start = new ProcessStartInfo("mono", "LanverelClient_CN.exe " + arguments)
             {
                 WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
                 UseShellExecute = false,
             };
             start.EnvironmentVariables["XDG_CONFIG_HOME"] = home;
-            using (Process client = Process.Start(start))
+            return Process.Start(start);
+        }
+
+        static string MtLogWith(string appData, string text)
+        {
+            return WaitFor(() => Directory.GetFiles(Path.Combine(appData, "Logs", "MT")).Select(ReadShared).FirstOrDefault(s => s.Contains(text)), 40);
+        }
+
+        [Fact]
+        public void StartWritesTheLogsAndRecordsFileAccess()
+        {
+            string appData;
+            using (Process client = StartClient("", out appData))
             {
                 try
                 {
-                    string mtLog = WaitFor(() => Directory.GetFiles(Path.Combine(appData, "Logs", "MT")).Select(ReadShared)
-                        .FirstOrDefault(s => s.Contains("File Name : LanverelClient_CN.exe | Hash Values : ")));
+                    string mtLog = MtLogWith(appData, "File Name : LanverelClient_CN.exe | Hash Values : ");
                     Assert.Contains("MultiLanverel Version=", mtLog);
                     Assert.False(client.HasExited);
 
@@ -36,6 +47,25 @@ namespace LanverelTests
                         .FirstOrDefault(s => s.Contains("recorded.txt")));
                     Assert.DoesNotContain("ignored.txt", accessLog);
                     Assert.Single(Directory.GetFiles(Path.Combine(appData, "Logs", "FileAccessLogs"), "Executabe_*"));
+                }
+                finally
+                {
+                    client.Kill();
+                }
+            }
+        }
+
+        // -do1 -ou<user> -op<pass>: the client logs in to the OTC server (the stand-in) at start.
+        [Fact]
+        public void StartWithOtcLoginLogsInAndShowsTheAccounts()
+        {
+            string appData;
+            using (Process client = StartClient("-do1 -outrader1 -oppass1", out appData))
+            {
+                try
+                {
+                    string mtLog = MtLogWith(appData, "OTC: logged in, accounts T1-A, T1-B");
+                    Assert.Contains("OTC: Data unpacked", mtLog);
                 }
                 finally
                 {

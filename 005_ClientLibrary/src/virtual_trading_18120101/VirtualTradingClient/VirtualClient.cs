@@ -10,14 +10,12 @@ using System.Xml;
 using System.Windows.Forms;
 using System.Security.Cryptography.X509Certificates;
 
-using DevExpress.XtraEditors;
 
 using VirtualTradingCommons;   // ClientCodes, ServerCodes, ClientNetworkResponse, ServerNetworkResponse
 
 using WlmTrader.Common;
 using SelvaRia.SSLNet;
 
-using TradingPlatformCommons.CommUtils;
 
 using TradingPlatformCommons.Data;
 using System.IO.Compression;
@@ -262,7 +260,7 @@ namespace VirtualTradingClient
                     }
                 }
             }
-            return new ReturnedStatus(true, TradeAPIErrors.NoError);
+            return new ReturnedStatus(true, TradeAPIErrors.API_no_error);
         }
 
         public void Disconnect()
@@ -324,7 +322,7 @@ namespace VirtualTradingClient
                     m_hostClient = null;    // This will auto create the connection because the value is reset "OnLogin"
                 }
                 Constants.OutputTrace("OTC: login timeout");
-                return new ReturnedStatus(false, TradeAPIErrors.ConnectionTimeout);
+                return new ReturnedStatus(false, TradeAPIErrors.API_host_connect_timeout);
             }
         }
 
@@ -386,13 +384,13 @@ namespace VirtualTradingClient
                 if (m_hostClient != null)
                 {
                     ClientNetworkResponse cnr = new ClientNetworkResponse();
-                    cnr.ClientCode = ClientCodes.subscribe.ToString();
+                    cnr.ClientCode = ClientCodes.Client_subscribe.ToString();
                     cnr.Arguments = new string[] { exchangeName, contractName, contractDate };
 
                     SendMessage(cnr, m_hostClient);
                 }
             }
-            return new ReturnedStatus(true, TradeAPIErrors.NoError);
+            return new ReturnedStatus(true, TradeAPIErrors.API_no_error);
         }
 
         public ReturnedStatus UnsubscribePrice(string exchangeName, string contractName, string contractDate)
@@ -414,18 +412,18 @@ namespace VirtualTradingClient
                         m_watchList[cfn] = count;
                 }
                 else
-                    return new ReturnedStatus(true, TradeAPIErrors.NoError);
+                    return new ReturnedStatus(true, TradeAPIErrors.API_no_error);
 
                 if (m_hostClient != null)
                 {
                     ClientNetworkResponse cnr = new ClientNetworkResponse();
-                    cnr.ClientCode = ClientCodes.unsubscribe.ToString();
+                    cnr.ClientCode = ClientCodes.Client_unsubscribe.ToString();
                     cnr.Arguments = new string[] { exchangeName, contractName, contractDate };
 
                     SendMessage(cnr, m_hostClient);
                 }
             }
-            return new ReturnedStatus(true, TradeAPIErrors.NoError);
+            return new ReturnedStatus(true, TradeAPIErrors.API_no_error);
         }
 
         private string GetCompleteMessage()
@@ -665,34 +663,34 @@ namespace VirtualTradingClient
 
             if (amountPending == 0)
             {
-                if (status == OrderStates.statusQueued)
+                if (status == OrderStates.Queued)
                     text = "已排队";
-                else if (status == OrderStates.statusSent)
+                else if (status == OrderStates.Sent)
                     text = "已发送";
-                else if (status == OrderStates.statusPlaced)
+                else if (status == OrderStates.Working)
                     text = "挂单";
-                else if (status == OrderStates.statusRejected)
+                else if (status == OrderStates.Rejected)
                     text = "拒绝";
-                else if (status == OrderStates.statusFilled)
+                else if (status == OrderStates.Filled)
                     text = "成交";
-                else if (status == OrderStates.statusCancelled)
+                else if (status == OrderStates.Cancelled)
                     text = "取消";
-                else if (status == OrderStates.statusCancelling)
+                else if (status == OrderStates.CancelPending)
                     text = "取消中";
-                else if (status == OrderStates.statusAmending)
+                else if (status == OrderStates.AmendPending)
                     text = "修改中";
                 else
                     text = "其它";
             }
             else
             {
-                if (status == OrderStates.statusPlaced)
+                if (status == OrderStates.Working)
                     text = "挂单/待定";
-                else if (status == OrderStates.statusFilled)
+                else if (status == OrderStates.Filled)
                     text = "成交/待定";
-                else if (status == OrderStates.statusCancelled)
+                else if (status == OrderStates.Cancelled)
                     text = "取消/待定";
-                else if (status == OrderStates.statusRejected)
+                else if (status == OrderStates.Rejected)
                     text = "拒绝/待定";
                 else
                     text = "其它/待定";
@@ -1093,7 +1091,7 @@ namespace VirtualTradingClient
 
         public bool CanAmend(OrderStates orderStatus)
         {
-            if (orderStatus == OrderStates.statusPlaced)
+            if (orderStatus == OrderStates.Working)
             {
                 return true;
             }
@@ -1101,7 +1099,7 @@ namespace VirtualTradingClient
         }
         public bool CanCancel(OrderStates orderStatus)
         {
-            if (orderStatus == OrderStates.statusPlaced)
+            if (orderStatus == OrderStates.Working)
             {
                 return true;
             }
@@ -1116,10 +1114,10 @@ namespace VirtualTradingClient
                 orderID = null;
 
                 if (m_hostClient == null)
-                    return new ReturnedStatus(false, TradeAPIErrors.NotConnected);
+                    return new ReturnedStatus(false, TradeAPIErrors.API_not_connected);
 
                 if (GetPermission(traderAccount) != 1)
-                    return new ReturnedStatus(false, TradeAPIErrors.APINotAllowed);
+                    return new ReturnedStatus(false, TradeAPIErrors.API_no_permission);
 
                 string userName = m_loginUserID.Split('|')[0];
                 orderID = userName + "|" + m_nextOrderID;
@@ -1130,7 +1128,7 @@ namespace VirtualTradingClient
                 tempOrder.OldOrderID = orderID;
                 tempOrder.UserName = userName;
                 tempOrder.TraderAccount = traderAccount;
-                tempOrder.Status = OrderStates.statusQueued;
+                tempOrder.Status = OrderStates.Queued;
                 tempOrder.ExchangeName = exchangeName;
                 tempOrder.ContractName = contractName;
                 tempOrder.ContractDate = contractDate;
@@ -1164,12 +1162,12 @@ namespace VirtualTradingClient
                 QueueOrder(tempOrder, orderID);
 
                 ClientNetworkResponse cnr = new ClientNetworkResponse();
-                cnr.ClientCode = ClientCodes.add.ToString();
+                cnr.ClientCode = ClientCodes.Client_add_order.ToString();
                 cnr.Arguments = new string[] { RevertExchange(exchangeName), RevertContract(contractName), RevertDate(contractDate), orderType, buyOrSell, lots.ToString(), price1, price2, traderAccount, orderID };
 
                 SendMessage(cnr, m_hostClient);
             }
-            return new ReturnedStatus(true, TradeAPIErrors.NoError);
+            return new ReturnedStatus(true, TradeAPIErrors.API_no_error);
         }
 
         public ReturnedStatus AmendOrderByID(string orderID, string lots, string price1, string price2)
@@ -1178,26 +1176,26 @@ namespace VirtualTradingClient
             {
 
                 if (m_hostClient == null)
-                    return new ReturnedStatus(false, TradeAPIErrors.NotConnected);
+                    return new ReturnedStatus(false, TradeAPIErrors.API_not_connected);
 
                 pbOrderInfo order;
                 if (!m_orders.TryGetValue(orderID, out order))
                 {
-                    return new ReturnedStatus(false, TradeAPIErrors.OrderDoesNotExist);
+                    return new ReturnedStatus(false, TradeAPIErrors.API_unknown_orderID);
                 }
                 orderID = order.OldOrderID;
                 string traderAccount = order.TraderAccount;
 
                 if (GetPermission(traderAccount) != 1)
-                    return new ReturnedStatus(false, TradeAPIErrors.APINotAllowed);
+                    return new ReturnedStatus(false, TradeAPIErrors.API_no_permission);
 
                 ClientNetworkResponse cnr = new ClientNetworkResponse();
-                cnr.ClientCode = ClientCodes.amend.ToString();
+                cnr.ClientCode = ClientCodes.Client_modify_order_by_id.ToString();
                 cnr.Arguments = new string[] { orderID, lots, price1, price2, traderAccount };
 
                 SendMessage(cnr, m_hostClient);
             }
-            return new ReturnedStatus(true, TradeAPIErrors.NoError);
+            return new ReturnedStatus(true, TradeAPIErrors.API_no_error);
         }
 
         public ReturnedStatus AmendOrderByContractPirce(string exchangeName, string contractName, string contractDate, string fromPrice, string toPrice, string traderAccount)
@@ -1206,18 +1204,18 @@ namespace VirtualTradingClient
             {
 
                 if (m_hostClient == null)
-                    return new ReturnedStatus(false, TradeAPIErrors.NotConnected);
+                    return new ReturnedStatus(false, TradeAPIErrors.API_not_connected);
 
                 if (GetPermission(traderAccount) != 1)
-                    return new ReturnedStatus(false, TradeAPIErrors.APINotAllowed);
+                    return new ReturnedStatus(false, TradeAPIErrors.API_no_permission);
 
                 ClientNetworkResponse cnr = new ClientNetworkResponse();
-                cnr.ClientCode = ClientCodes.amendbycontractprice.ToString();
+                cnr.ClientCode = ClientCodes.Client_modify_order_by_price.ToString();
                 cnr.Arguments = new string[] { RevertExchange(exchangeName), RevertContract(contractName), RevertDate(contractDate), fromPrice, toPrice, traderAccount };
 
                 SendMessage(cnr, m_hostClient);
             }
-            return new ReturnedStatus(true, TradeAPIErrors.NoError);
+            return new ReturnedStatus(true, TradeAPIErrors.API_no_error);
         }
 
         public ReturnedStatus CancelOrderByID(string orderID)
@@ -1225,28 +1223,28 @@ namespace VirtualTradingClient
             lock (m_clientLock)
             {
                 if (m_hostClient == null)
-                    return new ReturnedStatus(false, TradeAPIErrors.NotConnected);
+                    return new ReturnedStatus(false, TradeAPIErrors.API_not_connected);
 
                 pbOrderInfo order;
                 if (!m_orders.TryGetValue(orderID, out order))
                 {
-                    return new ReturnedStatus(false, TradeAPIErrors.OrderDoesNotExist);
+                    return new ReturnedStatus(false, TradeAPIErrors.API_unknown_orderID);
                 }
                 if (!CanCancel(order.Status))
-                    return new ReturnedStatus(false, TradeAPIErrors.CannotCancelOrder);
+                    return new ReturnedStatus(false, TradeAPIErrors.API_invalid_state_for_cancel);
                 orderID = order.OldOrderID;
                 string traderAccount = order.TraderAccount;
 
                 if (GetPermission(traderAccount) != 1)
-                    return new ReturnedStatus(false, TradeAPIErrors.APINotAllowed);
+                    return new ReturnedStatus(false, TradeAPIErrors.API_no_permission);
 
                 ClientNetworkResponse cnr = new ClientNetworkResponse();
-                cnr.ClientCode = ClientCodes.cancel.ToString();
+                cnr.ClientCode = ClientCodes.Client_cancel_order_by_id.ToString();
                 cnr.Arguments = new string[] { orderID, traderAccount };
 
                 SendMessage(cnr, m_hostClient);
             }
-            return new ReturnedStatus(true, TradeAPIErrors.NoError);
+            return new ReturnedStatus(true, TradeAPIErrors.API_no_error);
         }
 
         public ReturnedStatus CancelOrderByContractPrice(string exchangeName, string contractName, string contractDate, string price, string traderAccount)
@@ -1255,18 +1253,18 @@ namespace VirtualTradingClient
             {
 
                 if (m_hostClient == null)
-                    return new ReturnedStatus(false, TradeAPIErrors.NotConnected);
+                    return new ReturnedStatus(false, TradeAPIErrors.API_not_connected);
 
                 if (GetPermission(traderAccount) != 1)
-                    return new ReturnedStatus(false, TradeAPIErrors.APINotAllowed);
+                    return new ReturnedStatus(false, TradeAPIErrors.API_no_permission);
 
                 ClientNetworkResponse cnr = new ClientNetworkResponse();
-                cnr.ClientCode = ClientCodes.cancelbycontractprice.ToString();
+                cnr.ClientCode = ClientCodes.Client_cancel_order_by_contract_price.ToString();
                 cnr.Arguments = new string[] { RevertExchange(exchangeName), RevertContract(contractName), RevertDate(contractDate), price, traderAccount };
 
                 SendMessage(cnr, m_hostClient);
             }
-            return new ReturnedStatus(true, TradeAPIErrors.NoError);
+            return new ReturnedStatus(true, TradeAPIErrors.API_no_error);
         }
 
         public ReturnedStatus CancelAllByContract(string exchangeName, string contractName, string contractDate, string traderAccount)
@@ -1275,18 +1273,18 @@ namespace VirtualTradingClient
             {
 
                 if (m_hostClient == null)
-                    return new ReturnedStatus(false, TradeAPIErrors.NotConnected);
+                    return new ReturnedStatus(false, TradeAPIErrors.API_not_connected);
 
                 if (GetPermission(traderAccount) != 1)
-                    return new ReturnedStatus(false, TradeAPIErrors.APINotAllowed);
+                    return new ReturnedStatus(false, TradeAPIErrors.API_no_permission);
 
                 ClientNetworkResponse cnr = new ClientNetworkResponse();
-                cnr.ClientCode = ClientCodes.cancelall.ToString();
+                cnr.ClientCode = ClientCodes.Client_cancel_order_by_contract.ToString();
                 cnr.Arguments = new string[] { RevertExchange(exchangeName), RevertContract(contractName), RevertDate(contractDate), traderAccount };
 
                 SendMessage(cnr, m_hostClient);
             }
-            return new ReturnedStatus(true, TradeAPIErrors.NoError);
+            return new ReturnedStatus(true, TradeAPIErrors.API_no_error);
         }
 
         public ReturnedStatus CancelAllBuyByContract(string exchangeName, string contractName, string contractDate, string traderAccount )
@@ -1295,18 +1293,18 @@ namespace VirtualTradingClient
             {
 
                 if (m_hostClient == null)
-                    return new ReturnedStatus(false, TradeAPIErrors.NotConnected);
+                    return new ReturnedStatus(false, TradeAPIErrors.API_not_connected);
 
                 if (GetPermission(traderAccount) != 1)
-                    return new ReturnedStatus(false, TradeAPIErrors.APINotAllowed);
+                    return new ReturnedStatus(false, TradeAPIErrors.API_no_permission);
 
                 ClientNetworkResponse cnr = new ClientNetworkResponse();
-                cnr.ClientCode = ClientCodes.cancelallbuy.ToString();
+                cnr.ClientCode = ClientCodes.Client_cancel_buy_by_contract.ToString();
                 cnr.Arguments = new string[] { RevertExchange(exchangeName), RevertContract(contractName), RevertDate(contractDate), traderAccount };
 
                 SendMessage(cnr, m_hostClient);
             }
-            return new ReturnedStatus(true, TradeAPIErrors.NoError);
+            return new ReturnedStatus(true, TradeAPIErrors.API_no_error);
         }
 
         public ReturnedStatus CancelAllSellByContract(string exchangeName, string contractName, string contractDate, string traderAccount )
@@ -1315,18 +1313,18 @@ namespace VirtualTradingClient
             {
 
                 if (m_hostClient == null)
-                    return new ReturnedStatus(false, TradeAPIErrors.NotConnected);
+                    return new ReturnedStatus(false, TradeAPIErrors.API_not_connected);
 
                 if (GetPermission(traderAccount) != 1)
-                    return new ReturnedStatus(false, TradeAPIErrors.APINotAllowed);
+                    return new ReturnedStatus(false, TradeAPIErrors.API_no_permission);
 
                 ClientNetworkResponse cnr = new ClientNetworkResponse();
-                cnr.ClientCode = ClientCodes.cancelallsell.ToString();
+                cnr.ClientCode = ClientCodes.Client_cancel_sell_by_contract.ToString();
                 cnr.Arguments = new string[] { RevertExchange(exchangeName), RevertContract(contractName), RevertDate(contractDate), traderAccount };
 
                 SendMessage(cnr, m_hostClient);
             }
-            return new ReturnedStatus(true, TradeAPIErrors.NoError);
+            return new ReturnedStatus(true, TradeAPIErrors.API_no_error);
         }
 
         public ReturnedStatus CancelAll(string traderAccount)
@@ -1335,18 +1333,18 @@ namespace VirtualTradingClient
             {
 
                 if (m_hostClient == null)
-                    return new ReturnedStatus(false, TradeAPIErrors.NotConnected);
+                    return new ReturnedStatus(false, TradeAPIErrors.API_not_connected);
 
                 if (GetPermission(traderAccount) != 1)
-                    return new ReturnedStatus(false, TradeAPIErrors.APINotAllowed);
+                    return new ReturnedStatus(false, TradeAPIErrors.API_no_permission);
 
                 ClientNetworkResponse cnr = new ClientNetworkResponse();
-                cnr.ClientCode = ClientCodes.cancelallall.ToString();
+                cnr.ClientCode = ClientCodes.Client_cancel_all.ToString();
                 cnr.Arguments = new string[] { traderAccount };
 
                 SendMessage(cnr, m_hostClient);
             }
-            return new ReturnedStatus(true, TradeAPIErrors.NoError);
+            return new ReturnedStatus(true, TradeAPIErrors.API_no_error);
         }
 
         public List<string> GetTraderAccounts()
@@ -1969,7 +1967,7 @@ namespace VirtualTradingClient
                             Constants.OutputTrace("OTC: Disconnect from existing connection");
 
                             ClientNetworkResponse cnr = new ClientNetworkResponse();
-                            cnr.ClientCode = ClientCodes.disconnect.ToString();
+                            cnr.ClientCode = ClientCodes.Client_logout.ToString();
                             SendMessage(cnr, client);
 
                             client.Close();
@@ -2029,7 +2027,7 @@ namespace VirtualTradingClient
                         else if (currentTime - m_lastActiveTime >= TestConn)
                         {
                             ClientNetworkResponse cnr = new ClientNetworkResponse();
-                            cnr.ClientCode = ClientCodes.test.ToString();
+                            cnr.ClientCode = ClientCodes.Client_test.ToString();
 
                             bool result = SendMessage(cnr, client);
 
@@ -2069,7 +2067,7 @@ namespace VirtualTradingClient
                         string[] loginCommand = new string[] { m_loginUserID, loginPassword, loginNewPassword, "restarted=" + (!m_readyBefore).ToString() };
 
                         ClientNetworkResponse cnr = new ClientNetworkResponse();
-                        cnr.ClientCode = ClientCodes.login.ToString();
+                        cnr.ClientCode = ClientCodes.Client_loggin.ToString();
                         cnr.Arguments = loginCommand;
 
                         bool result = SendMessage(cnr, client);
@@ -2471,7 +2469,7 @@ namespace VirtualTradingClient
 
                                 if (nodeServerStates != null)
                                 {
-                                    ServerCodes serverState = ServerCodes.loginsuccess;
+                                    ServerCodes serverState = ServerCodes.Server_user_loggin_success;
                                     try
                                     {
                                         serverState = (ServerCodes)Enum.Parse(typeof(ServerCodes), nodeServerStates.InnerText);
@@ -2480,19 +2478,19 @@ namespace VirtualTradingClient
 
                                     switch (serverState)
                                     {
-                                        case ServerCodes.client_outdated:
+                                        case ServerCodes.Server_Version_Incompatible:
                                             {
                                                 XmlNode nodeDownloadURL = nodePacket.SelectSingleNode("DownloadURL");
                                                 string downloadURL = nodeDownloadURL.InnerText;
 
                                                 m_loginUserID = null;
-                                                m_returnedStatus = new ReturnedStatus(false, TradeAPIErrors.ClientOutdated, downloadURL);
+                                                m_returnedStatus = new ReturnedStatus(false, TradeAPIErrors.API_incompatible_version, downloadURL);
 
                                                 m_loginDone.Set();
                                             }
                                             continue;
 
-                                        case ServerCodes.loginsuccess:
+                                        case ServerCodes.Server_user_loggin_success:
                                             {
                                                 Constants.OutputTrace("OTC: Login successful");
                                                 int pos = m_loginUserID.IndexOf("|otp=");
@@ -2575,7 +2573,7 @@ namespace VirtualTradingClient
                                                         string loginPassword = m_loginPassword;
 
                                                         ClientNetworkResponse cnr = new ClientNetworkResponse();
-                                                        cnr.ClientCode = ClientCodes.fetch.ToString();
+                                                        cnr.ClientCode = ClientCodes.Client_get_data.ToString();
 
                                                         lock (m_clientLock)
                                                         {
@@ -2662,7 +2660,7 @@ namespace VirtualTradingClient
                                                                         int ticksPerPoint = int.Parse(contracts[3]);
                                                                         bool containspointSize = false;
                                                                         double pointSize = 0;
-                                                                        if (contracts.Length >= 5)
+                                                                        if (contracts.Length % 3 == 2)   // name, currency, tickSize, ticksPerPoint, pointSize, then date triplets
                                                                         {
                                                                             containspointSize = true;
                                                                             pointSize = double.Parse(contracts[4]);
@@ -2684,7 +2682,7 @@ namespace VirtualTradingClient
                                                                             m_commodityData.Add(exchange + "\\" + contractName, commodity);
                                                                         }
 
-                                                                        for (int n = 4; n < contracts.Length; n += 3)
+                                                                        for (int n = containspointSize ? 5 : 4; n < contracts.Length; n += 3)
                                                                         {
                                                                             string dates = contracts[n];
                                                                             string expiryDate = contracts[n + 1];
@@ -3191,7 +3189,7 @@ namespace VirtualTradingClient
                                                                 foreach (ContractFullName contractFullName in m_watchList.Keys)
                                                                 {
 
-                                                                    cnr.ClientCode = ClientCodes.subscribe.ToString();
+                                                                    cnr.ClientCode = ClientCodes.Client_subscribe.ToString();
                                                                     cnr.Arguments = new string[] { contractFullName.ExchangeName, contractFullName.ContractName, contractFullName.ContractDate };
 
                                                                     if (!SendMessage(cnr, m_hostClient))
@@ -3221,17 +3219,17 @@ namespace VirtualTradingClient
                                                 m_dataThread.IsBackground = true;
                                                 m_dataThread.Start(new object[] { m_dataAddress, m_dataPort });
 
-                                                m_returnedStatus = new ReturnedStatus(true, TradeAPIErrors.NoError);
+                                                m_returnedStatus = new ReturnedStatus(true, TradeAPIErrors.API_no_error);
 
                                                 m_loginDone.Set();
                                             }
                                             continue;
 
-                                        case ServerCodes.wrongpassword:
+                                        case ServerCodes.Server_user_wrong_password:
                                             {
                                                 Constants.OutputTrace("OTC: Wrong password");
                                                 m_loginUserID = null;
-                                                m_returnedStatus = new ReturnedStatus(false, TradeAPIErrors.InvalidLogin);
+                                                m_returnedStatus = new ReturnedStatus(false, TradeAPIErrors.API_login_incorrect);
 
                                                 m_loginDone.Set();
 
@@ -3249,13 +3247,13 @@ namespace VirtualTradingClient
                                             }
                                             continue;
 
-                                        case ServerCodes.alreadyloggedin:
+                                        case ServerCodes.Server_user_already_logged_in:
                                             {
                                                 Constants.OutputTrace("OTC: User already logged in");
                                                 if (m_isInteractive)
                                                 {
                                                     m_loginUserID = null;
-                                                    m_returnedStatus = new ReturnedStatus(false, TradeAPIErrors.AlreadyLoggedIn);
+                                                    m_returnedStatus = new ReturnedStatus(false, TradeAPIErrors.API_already_logged_in);
 
                                                     m_loginDone.Set();
                                                 }
@@ -3268,27 +3266,27 @@ namespace VirtualTradingClient
                                             }
                                             continue;
 
-                                        case ServerCodes.invalid_new_password:
+                                        case ServerCodes.Server_user_invalid_newPassword:
                                             {
                                                 Constants.OutputTrace("OTC: Invalid new password");
                                                 m_loginUserID = null;
-                                                m_returnedStatus = new ReturnedStatus(false, TradeAPIErrors.InvalidPassword);
+                                                m_returnedStatus = new ReturnedStatus(false, TradeAPIErrors.API_invalid_new_password);
 
                                                 m_loginDone.Set();
                                             }
                                             continue;
 
-                                        case ServerCodes.ip_restricted:
+                                        case ServerCodes.Server_user_IP_restricted:
                                             {
                                                 Constants.OutputTrace("OTC: IP restricted");
                                                 m_loginUserID = null;
-                                                m_returnedStatus = new ReturnedStatus(false, TradeAPIErrors.RequestTimeout, "IP restricted");
+                                                m_returnedStatus = new ReturnedStatus(false, TradeAPIErrors.API_login_timeout, "IP restricted");
 
                                                 m_loginDone.Set();
                                             }
                                             continue;
 
-                                        case ServerCodes.otp_required:
+                                        case ServerCodes.Server_otp_required:
                                             {
                                                 Constants.OutputTrace("OTC: OTP required");
                                                 m_OTP = WAIT_FOR_OTP;
@@ -3317,7 +3315,7 @@ namespace VirtualTradingClient
                                                     if (myform.OTP == null)
                                                     {
                                                         m_loginUserID = null;
-                                                        m_returnedStatus = new ReturnedStatus(false, TradeAPIErrors.RequestTimeout, "No valid OTP");
+                                                        m_returnedStatus = new ReturnedStatus(false, TradeAPIErrors.API_login_timeout, "No valid OTP");
 
                                                         m_loginDone.Set();
                                                     }
@@ -3330,7 +3328,7 @@ namespace VirtualTradingClient
                                             }
                                             continue;
 
-                                        case ServerCodes.forcelogout:
+                                        case ServerCodes.Server_force_logout:
                                             m_tradeAPIListener.OnForceLogout();
                                             m_hostAddress = null;
                                             m_hostPort = -1;
@@ -3341,7 +3339,7 @@ namespace VirtualTradingClient
                                             m_tradeAPIListener.AsyncMessageBox("OTC Msg", "OTC user " + m_loginUserID + " force-logged out!");
                                             return;
 
-                                        case ServerCodes.loginfail:
+                                        case ServerCodes.Server_custom_message:
                                             break;
 
                                         default:

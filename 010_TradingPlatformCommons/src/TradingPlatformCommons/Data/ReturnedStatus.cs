@@ -39,6 +39,10 @@ namespace TradingPlatformCommons.Data
             this.Message = message;
         }
 
+        public ReturnedStatus(bool isSuccess, TradeAPIErrors error) : this(isSuccess, error, "")
+        {
+        }
+
         public static ReturnedStatus CreateSuccess()
         {
             return new ReturnedStatus(true, TradeAPIErrors.API_no_error, "");
