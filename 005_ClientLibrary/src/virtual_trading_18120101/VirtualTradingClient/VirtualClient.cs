@@ -1159,6 +1159,7 @@ namespace VirtualTradingClient
                 tempOrder.OrderFills = orderFill;
 
                 m_orders[orderID] = tempOrder;
+                m_orderList.Add(tempOrder);
                 QueueOrder(tempOrder, orderID);
 
                 ClientNetworkResponse cnr = new ClientNetworkResponse();
@@ -2192,7 +2193,8 @@ namespace VirtualTradingClient
                                         position.ExchangeName = positionData[1];
                                         position.ContractName = positionData[2];
                                         position.ContractDate = positionData[3];
-                                        m_positionData[position.ExchangeName + "\\" + position.ContractName + "\\" + position.ContractDate] = accountPosition;
+                                        accountPosition[position.ExchangeName + "\\" + position.ContractName + "\\" + position.ContractDate + "\\" + position.HedgeFlag] = position;
+                                        m_positionData[position.TraderAccount] = accountPosition;
                                     }
                                     position.Buys = int.Parse(positionData[4]);
                                     position.Sells = int.Parse(positionData[5]);
@@ -2987,7 +2989,7 @@ namespace VirtualTradingClient
                                                                         contractPosition.UsedMargin = usedMargin;
                                                                         contractPosition.Commission = commission;
 
-                                                                        accountPosition.Add(exchangeName + "\\" + contractName + "\\" + contractDate, contractPosition);
+                                                                        accountPosition.Add(exchangeName + "\\" + contractName + "\\" + contractDate + "\\" + contractPosition.HedgeFlag, contractPosition);
                                                                         m_positionData[traderAccount] = accountPosition;
                                                                     }
                                                                     else if (!contractPosition.Dirty)
