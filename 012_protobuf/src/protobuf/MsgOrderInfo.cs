@@ -121,6 +121,9 @@ namespace Lanverel.API.ProtoBufNet
 
         [ProtoMember(27)]
         public string IDB { get; set; }
+
+        [ProtoMember(28)]
+        public string RelatedOrder { get; set; }
         public bool IsPrimaryOrder { get; set; }
 
         public double FilledValue { get; set; }

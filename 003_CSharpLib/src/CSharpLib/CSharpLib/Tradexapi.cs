@@ -10,6 +10,7 @@ using System.Threading;
 using TradingPlatformCommons;
 using TradingPlatformCommons.Data;
 using Lanverel.API.ProtoBufNet;
+using OrderTypes = Lanverel.API.ProtoBufNet.OrderTypes;
 using System.Collections.Concurrent;
 
 namespace CSharpLib
@@ -177,7 +178,7 @@ namespace CSharpLib
                 }
                 else
                 {
-                    return new ReturnedStatus(true, TradeAPIErrors.NoError, null);
+                    return new ReturnedStatus(true, TradeAPIErrors.API_no_error, null);
                 }
 
             }
@@ -195,7 +196,7 @@ namespace CSharpLib
                     if (!subscriptionCounts.TryGetValue(quoteSymbol, out count))
                     {
                         //Exceptional Case
-                        return new ReturnedStatus(true, TradeAPIErrors.NoError, null);
+                        return new ReturnedStatus(true, TradeAPIErrors.API_no_error, null);
                     }
                     --count;
                     if (count == 0)
@@ -213,7 +214,7 @@ namespace CSharpLib
                 }
                 else
                 {
-                    return new ReturnedStatus(true, TradeAPIErrors.NoError, null);
+                    return new ReturnedStatus(true, TradeAPIErrors.API_no_error, null);
                 }
 
             }
@@ -228,9 +229,9 @@ namespace CSharpLib
                 returnedInfo = new ReturnedStatus();
                 returnedInfo.IsSuccess = true;
 
-                if (orderType != OrderTypes.LIMIT && orderType != OrderTypes.MARKET && orderType != OrderTypes.STOP && orderType != OrderTypes.STOPLIMIT)
+                if (orderType != OrderTypes.Limit && orderType != OrderTypes.Market && orderType != OrderTypes.Stop && orderType != OrderTypes.StopLimit)
                 {
-                    return new ReturnedStatus(false, TradeAPIErrors.InvalidOrderType, null);
+                    return new ReturnedStatus(false, TradeAPIErrors.API_unknown_order_type, null);
                 }
 
                 string hedgeType = TranslateHedgeFlag(hedgeFlag);
@@ -289,13 +290,13 @@ namespace CSharpLib
                     }
                     else
                     {
-                        returnedInfo.Error = TradeAPIErrors.InternalError;
+                        returnedInfo.Error = TradeAPIErrors.API_not_connected;
                         returnedInfo.IsSuccess = false;
                     }
                 }
                 catch (Exception ex) { 
 
-                    returnedInfo.Error = TradeAPIErrors.InternalError;
+                    returnedInfo.Error = TradeAPIErrors.API_not_connected;
                     returnedInfo.IsSuccess = false;
                 }
 
@@ -317,9 +318,9 @@ namespace CSharpLib
                 returnedInfo = new ReturnedStatus();
                 returnedInfo.IsSuccess = true;
 
-                if (orderType != OrderTypes.LIMIT && orderType != OrderTypes.MARKET && orderType != OrderTypes.STOP && orderType != OrderTypes.STOPLIMIT)
+                if (orderType != OrderTypes.Limit && orderType != OrderTypes.Market && orderType != OrderTypes.Stop && orderType != OrderTypes.StopLimit)
                 {
-                    return new ReturnedStatus(false, TradeAPIErrors.InvalidOrderType, null);
+                    return new ReturnedStatus(false, TradeAPIErrors.API_unknown_order_type, null);
                 }
 
                 string hedgeType = string.Empty;
@@ -336,7 +337,7 @@ namespace CSharpLib
                 }
                 else
                 {
-                    return new ReturnedStatus(false, TradeAPIErrors.SendOrderError, "No hedge flag is given.");
+                    return new ReturnedStatus(false, TradeAPIErrors.API_custom_message, "No hedge flag is given.");
                 }
 
                 string openOrClose = string.Empty;
@@ -353,7 +354,7 @@ namespace CSharpLib
                 }
                 else
                 {
-                    return new ReturnedStatus(false, TradeAPIErrors.SendOrderError, "No OpenClose flag is given.");
+                    return new ReturnedStatus(false, TradeAPIErrors.API_custom_message, "No OpenClose flag is given.");
                 }
 
                 try
@@ -416,14 +417,14 @@ namespace CSharpLib
                     }
                     else
                     {
-                        returnedInfo.Error = TradeAPIErrors.InternalError;
+                        returnedInfo.Error = TradeAPIErrors.API_not_connected;
                         returnedInfo.IsSuccess = false;
                     }
                 }
                 catch (Exception ex)
                 {
 
-                    returnedInfo.Error = TradeAPIErrors.InternalError;
+                    returnedInfo.Error = TradeAPIErrors.API_not_connected;
                     returnedInfo.IsSuccess = false;
                 }
 
@@ -464,13 +465,13 @@ namespace CSharpLib
                     }
                     else
                     {
-                        returnedInfo.Error = TradeAPIErrors.InternalError;
+                        returnedInfo.Error = TradeAPIErrors.API_not_connected;
                         returnedInfo.IsSuccess = false;
                     }
                 }
                 catch (Exception ex)
                 {
-                    returnedInfo.Error = TradeAPIErrors.InternalError;
+                    returnedInfo.Error = TradeAPIErrors.API_not_connected;
                     returnedInfo.IsSuccess = false;
                 }
                 return returnedInfo;
@@ -500,13 +501,13 @@ namespace CSharpLib
                     }
                     else
                     {
-                        returnedInfo.Error = TradeAPIErrors.InternalError;
+                        returnedInfo.Error = TradeAPIErrors.API_not_connected;
                         returnedInfo.IsSuccess = false;
                     }
                 }
                 catch (Exception ex)
                 {
-                    returnedInfo.Error = TradeAPIErrors.InternalError;
+                    returnedInfo.Error = TradeAPIErrors.API_not_connected;
                     returnedInfo.IsSuccess = false;
                 }
                 return returnedInfo;
@@ -861,13 +862,13 @@ namespace CSharpLib
                 }
                 else
                 {
-                    returnedInfo.Error = TradeAPIErrors.InternalError;
+                    returnedInfo.Error = TradeAPIErrors.API_not_connected;
                     returnedInfo.IsSuccess = false;
                 }
             }
             catch (Exception ex)
             {
-                returnedInfo.Error = TradeAPIErrors.InternalError;
+                returnedInfo.Error = TradeAPIErrors.API_not_connected;
                 returnedInfo.IsSuccess = false;
             }
 
@@ -898,13 +899,13 @@ namespace CSharpLib
                 }
                 else
                 {
-                    returnedInfo.Error = TradeAPIErrors.InternalError;
+                    returnedInfo.Error = TradeAPIErrors.API_not_connected;
                     returnedInfo.IsSuccess = false;
                 }
             }
             catch (Exception ex)
             {
-                returnedInfo.Error = TradeAPIErrors.InternalError;
+                returnedInfo.Error = TradeAPIErrors.API_not_connected;
                 returnedInfo.IsSuccess = false;
             }
 
@@ -1114,28 +1115,28 @@ namespace CSharpLib
                     switch (orderValue)
                     {
                         case "Filled":
-                            orderInfo.Status = Lanverel.API.ProtoBufNet.OrderStates.FILLED;
+                            orderInfo.Status = Lanverel.API.ProtoBufNet.OrderStates.Filled;
                             break;
                         case "Cancelled":
-                            orderInfo.Status = Lanverel.API.ProtoBufNet.OrderStates.CANCELLED;
+                            orderInfo.Status = Lanverel.API.ProtoBufNet.OrderStates.Cancelled;
                             break;
                         case "Rejected":
-                            orderInfo.Status = Lanverel.API.ProtoBufNet.OrderStates.REJECTED;
+                            orderInfo.Status = Lanverel.API.ProtoBufNet.OrderStates.Rejected;
                             break;
                         case "Working":
-                            orderInfo.Status = Lanverel.API.ProtoBufNet.OrderStates.WORKING;
+                            orderInfo.Status = Lanverel.API.ProtoBufNet.OrderStates.Working;
                             break;
                         case "Queued":
-                            orderInfo.Status = Lanverel.API.ProtoBufNet.OrderStates.QUEUED;
+                            orderInfo.Status = Lanverel.API.ProtoBufNet.OrderStates.Queued;
                             break;
                         case "Sent":
-                            orderInfo.Status = Lanverel.API.ProtoBufNet.OrderStates.SENT;
+                            orderInfo.Status = Lanverel.API.ProtoBufNet.OrderStates.Sent;
                             break;
                         case "AmendPending":
-                            orderInfo.Status = Lanverel.API.ProtoBufNet.OrderStates.AMEND_PENDING;
+                            orderInfo.Status = Lanverel.API.ProtoBufNet.OrderStates.AmendPending;
                             break;
                         case "CancelPending":
-                            orderInfo.Status = Lanverel.API.ProtoBufNet.OrderStates.CANCEL_PENDING;
+                            orderInfo.Status = Lanverel.API.ProtoBufNet.OrderStates.CancelPending;
                             break;
                     }
                     break;
@@ -1175,13 +1176,13 @@ namespace CSharpLib
                     switch (orderValue)
                     {
                         case "S":
-                            orderInfo.HedgeFlag = PositionType.Speculator_Hedge;
+                            orderInfo.HedgeFlag = PositionType.Speculate;
                             break;
                         case "H":
-                            orderInfo.HedgeFlag = PositionType.Arbitrage_Hedge;
+                            orderInfo.HedgeFlag = PositionType.Arbitrage;
                             break;
                         case "A":
-                            orderInfo.HedgeFlag = PositionType.Hedge_Hedge;
+                            orderInfo.HedgeFlag = PositionType.Hedge;
                             break;
                     }
                     break;
@@ -1202,15 +1203,15 @@ namespace CSharpLib
             switch (orderValue)
             {
                 case "Market":
-                    return OrderTypes.MARKET;
+                    return OrderTypes.Market;
                 case "Limit":
-                    return OrderTypes.LIMIT;
+                    return OrderTypes.Limit;
                 case "Stop":
-                    return OrderTypes.STOP;
+                    return OrderTypes.Stop;
                 case "StopLimit":
-                    return OrderTypes.STOPLIMIT;
+                    return OrderTypes.StopLimit;
                 default:
-                    return OrderTypes.OC;
+                    return OrderTypes.Others;
             }
         }
 
@@ -1283,13 +1284,13 @@ namespace CSharpLib
                     switch (fillValue)
                     {
                         case "S":
-                            fillInfo.HedgeFlag = PositionType.Speculator_Hedge;
+                            fillInfo.HedgeFlag = PositionType.Speculate;
                             break;
                         case "H":
-                            fillInfo.HedgeFlag = PositionType.Arbitrage_Hedge;
+                            fillInfo.HedgeFlag = PositionType.Arbitrage;
                             break;
                         case "A":
-                            fillInfo.HedgeFlag = PositionType.Hedge_Hedge;
+                            fillInfo.HedgeFlag = PositionType.Hedge;
                             break;
                     }
                     break;
@@ -1376,13 +1377,13 @@ namespace CSharpLib
                     switch (positionValue)
                     {
                         case "S":
-                            positionInfo.HedgeFlag = PositionType.Speculator_Hedge;
+                            positionInfo.HedgeFlag = PositionType.Speculate;
                             break;
                         case "H":
-                            positionInfo.HedgeFlag = PositionType.Arbitrage_Hedge;
+                            positionInfo.HedgeFlag = PositionType.Arbitrage;
                             break;
                         case "A":
-                            positionInfo.HedgeFlag = PositionType.Hedge_Hedge;
+                            positionInfo.HedgeFlag = PositionType.Hedge;
                             break;
                     }
                     break;
@@ -1632,11 +1633,11 @@ namespace CSharpLib
         string TranslateHedgeFlag(PositionType hedgeFlag)
         {
             string hedgeType = "S";
-            if (hedgeFlag == PositionType.Hedge_Hedge)
+            if (hedgeFlag == PositionType.Hedge)
             {
                 hedgeType = "A";
             }
-            else if (hedgeFlag == PositionType.Arbitrage_Hedge)
+            else if (hedgeFlag == PositionType.Arbitrage)
             {
                 hedgeType = "H";
             }
