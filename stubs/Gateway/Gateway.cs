@@ -236,9 +236,10 @@ namespace Gateway
         static void SendOrder(Connection connection, Order o)
         {
             var known = new List<string>();
+            if (o.ServerOrderID != null) known.Add("ServerOrderID=" + o.ServerOrderID);
             if (o.Contract != null) known.Add("Contract=" + o.Contract.Name);
             if (o.Account != null) known.Add("Account=" + o.Account.Name);
-            Send(connection, "OrderUpdate", new[] { "ClientOrderID=" + o.ClientOrderID, "ServerOrderID=" + o.ServerOrderID }.Concat(known).Concat(new[] {
+            Send(connection, "OrderUpdate", new[] { "ClientOrderID=" + o.ClientOrderID }.Concat(known).Concat(new[] {
                 "BuySell=" + o.BuySell, "Status=" + o.Status, "Quantity=" + o.Quantity, "Price1=" + o.Price1, "Price2=" + o.Price2,
                 "AmountFilled=" + o.Filled, "AveragePrice=" + (o.Filled == 0 ? "0" : F(o.FilledValue / o.Filled)),
                 "OpenClose=" + (o.OpenClose == "AUTO" ? "A" : o.OpenClose), "HedgeType=" + o.HedgeType, "Error=" + o.Error,

@@ -65,11 +65,11 @@ namespace ExcelPriceRTD
         public void OnOrderUpdated(ITradeAPI tradeAPI,
           pbOrderInfo order)
         {
-            if (DicOrders.ContainsKey(order.OrderID) == false)
+            if (DicOrders.ContainsKey(order.ClientOrderID) == false)
             {
-                QueueOrders.Enqueue(order.OrderID);
+                QueueOrders.Enqueue(order.ClientOrderID);
             }
-            DicOrders[order.OrderID] = order;
+            DicOrders[order.ClientOrderID] = order;
         }
 
         public void OnFillReceived(ITradeAPI tradeAPI,

@@ -14,6 +14,7 @@ using CSharpLib;
 using Lanverel.API.ProtoBufNet;
 using TradingPlatformCommons;
 using TradingPlatformCommons.Data;
+using OrderTypes = Lanverel.API.ProtoBufNet.OrderTypes;
 using System.Windows.Forms;
 
 namespace ExcelPriceRTD
@@ -336,16 +337,16 @@ namespace ExcelPriceRTD
             switch (openClose)
             {
                 case "Open":
-                    OpenClose = OrderOpenOrClose.OrderOpenOrClose_Open;
+                    OpenClose = OrderOpenOrClose.Open;
                     break;
                 case "Close":
-                    OpenClose = OrderOpenOrClose.OrderOpenOrClose_Close;
+                    OpenClose = OrderOpenOrClose.Close;
                     break;
                 case "CloseToday":
-                    OpenClose = OrderOpenOrClose.OrderOpenOrClose_CloseToday;
+                    OpenClose = OrderOpenOrClose.CloseToday;
                     break;
                 case "Auto":
-                    OpenClose = OrderOpenOrClose.OrderOpenOrClose_Auto;
+                    OpenClose = OrderOpenOrClose.Auto;
                     break;
                 default:
                     return "OpenClose argument input wrong";
@@ -354,16 +355,16 @@ namespace ExcelPriceRTD
             switch (orderType)
             {
                 case "Market":
-                    OrderType = OrderTypes.OrderTypes_Market;
+                    OrderType = OrderTypes.Market;
                     break;
                 case "Limit":
-                    OrderType = OrderTypes.OrderTypes_Limit;
+                    OrderType = OrderTypes.Limit;
                     break;
                 case "Stop":
-                    OrderType = OrderTypes.OrderTypes_Stop;
+                    OrderType = OrderTypes.Stop;
                     break;
                 case "StopLimit":
-                    OrderType = OrderTypes.OrderTypes_StopLimit;
+                    OrderType = OrderTypes.StopLimit;
                     break;
                 default:
                     return "OrderType argument is wrong";
@@ -371,11 +372,11 @@ namespace ExcelPriceRTD
             OrderSides Side;
             if (string.Compare(side, "S", true) == 0)
             {
-                Side = OrderSides.OrderSides_Sell;
+                Side = OrderSides.Sell;
             }
             else if (string.Compare(side, "B", true) == 0)
             {
-                Side = OrderSides.OrderSides_Buy;
+                Side = OrderSides.Buy;
             }
             else
             {
@@ -385,15 +386,15 @@ namespace ExcelPriceRTD
             PositionType PType;
             if (HedgeFlag == "S")
             {
-                PType = PositionType.PositionType_Speculators;
+                PType = PositionType.Speculate;
             }
             else if (HedgeFlag == "H")
             {
-                PType = PositionType.PositionType_Hedgers;
+                PType = PositionType.Hedge;
             }
             else if (HedgeFlag == "A")
             {
-                PType = PositionType.PositionType_Arbitrage;
+                PType = PositionType.Arbitrage;
             }
             else
             {
@@ -423,7 +424,7 @@ namespace ExcelPriceRTD
             }
 
             outMTtrade.TradeManualRES.Wait(1000);
-            ReturnedStatus status = outMTtrade.LanverelAPI.AmendOrder(clientOrderID, null, OrderTypes.OrderTypes_Limit, lots, price1, price2);
+            ReturnedStatus status = outMTtrade.LanverelAPI.AmendOrder(clientOrderID, null, OrderTypes.Limit, lots, price1, price2);
 
             if (status.IsSuccess == false)
                 return "Disconnected";
