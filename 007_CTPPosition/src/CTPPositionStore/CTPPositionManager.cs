@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 using System.Diagnostics;
 using TradingPlatformCommons.Data;
-using NortazoTrader.Common;
+using WlmTrader.Common;
 
 namespace CTPPositionStore {
 	public class CTPPositionManager {
@@ -436,7 +436,8 @@ namespace CTPPositionStore {
 							// record spread to destroy
 							// handle spread fill
 							// find spread position 
-							SortedDictionary<long, CTPFill> spreadFillDict = this.spreadFills[instrument][toMatch];
+							Dictionary<BuyOrSell, SortedDictionary<long, CTPFill>> spreadFillLookup;
+							SortedDictionary<long, CTPFill> spreadFillDict = this.spreadFills.TryGetValue(instrument, out spreadFillLookup) ? spreadFillLookup[toMatch] : new SortedDictionary<long, CTPFill>();
 							// because we will delete the item in the dictionary, save to delete list
 							// (key is position. value is list of fill to be deleted)
 							Dictionary<CTPInstrumentInfo, Dictionary<BuyOrSell, List<long>>> spreadFillsToDestroy =

@@ -299,7 +299,7 @@ namespace TradingPlatformCommons
             else
             {
                 OrderOpenOrClose high = perContractPriority[0], medium = perContractPriority[1], low = perContractPriority[2];
-                Logger.LogText("[OC] high = " + high + ", medium = " + medium + ", low = " + low + ", closeableCT = " + closeableCT + ", closableC = " + closeable);
+                LogText("[OC] high = " + high + ", medium = " + medium + ", low = " + low + ", closeableCT = " + closeableCT + ", closableC = " + closeable);
 
                 OrderOpenOrClose result;
                 if (autoOCMode == AutoOCMode.MANUAL
