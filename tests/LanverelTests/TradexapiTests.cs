@@ -156,7 +156,7 @@ namespace LanverelTests
             Assert.Equal(new object[] { id, 2, "8002", OrderSides.Sell, OrderOpenOrClose.Open }, new object[] { fill.ClientOrderID, fill.Lots, fill.TraderAccount, fill.Side, fill.OpenClose });
             pbOrderInfo filled = listener.NextOrder(o => o.ClientOrderID == id && o.Status == OrderStates.Filled);
             Assert.Equal(2, filled.AmountFilled);
-            Assert.Equal(fill.Price, filled.AveragePrice);
+            Assert.Equal(double.Parse(fill.Price), double.Parse(filled.AveragePrice));
             ClientStartTests.WaitFor(() => listener.Positions.FirstOrDefault(p => p.TraderAccount == "8002" && p.ContractName == "i" && p.Sells == 2), 10);
             Assert.Contains(listener.Accounts, a => a.TraderAccount == "8002" && a.UsedMargin >= 24000);
 
