@@ -118,7 +118,7 @@ namespace TradingPlatformCommons
         public static DateTime GetTime(string tzString)
         {
             DateTime utcNow = DateTime.Now;
-            TimeZoneInfo xxTimeZone = TimeZoneInfo.FindSystemTimeZoneById(tzString);
+            TimeZoneInfo xxTimeZone = TimeZoneConverter.TZConvert.GetTimeZoneInfo(tzString);
             DateTime xxTime = TimeZoneInfo.ConvertTime(utcNow, xxTimeZone);
             return xxTime;
         }

@@ -26,7 +26,7 @@ namespace Lanverel.API.ProtoBufNet
                     msg = (pbMessage)RuntimeTypeModel.Default.Deserialize(stream, null, ttype);
                 }
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!(ex is IOException) && !(ex is ObjectDisposedException))   // a lost link ends the reader's loop
             {
                 Console.WriteLine(ex.Message);
             }

@@ -6,9 +6,12 @@ namespace TradingPlatformCommons
 {
     public class NtpHelper
     {
+        // the NTP server that GetNetworkTime asks
+        public static string NtpServer = "pool.ntp.org";
+
         public static DateTime GetNetworkTime()
         {
-            string ntpServer = "pool.ntp.org";
+            string ntpServer = NtpServer;
             byte[] ntpData = new byte[48];
             //LeapIndicator is a two-bit code warning of an impending leap second to be inserted/deleted in the last minute of the current day.
             ntpData[0] = 0x1B; //LeapIndicator = 0 (no warning), VersionNum = 3 (IPv4 only), Mode = 3 (Client Mode)
