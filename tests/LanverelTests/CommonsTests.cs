@@ -78,11 +78,12 @@ namespace LanverelTests
             File.WriteAllText(a, "abc");
             File.WriteAllText(b, "abc");
             File.WriteAllText(c, "abd");
-            foreach (string f in new[] { b, c }) File.SetLastWriteTime(f, File.GetLastWriteTime(a));
+            foreach (string f in new[] { a, b, c }) File.SetLastWriteTime(f, new DateTime(2026, 1, 2, 3, 4, 5));
             Assert.True(LanverelUtility.FilesAreIdentical(a, b, true));
             Assert.True(LanverelUtility.FilesAreIdentical(a, c, false));
             Assert.False(LanverelUtility.FilesAreIdentical(a, c, true));
             File.WriteAllText(c, "abcd");
+            File.SetLastWriteTime(c, new DateTime(2026, 1, 2, 3, 4, 5));
             Assert.False(LanverelUtility.FilesAreIdentical(a, c, false));
 
             Assert.True(LanverelUtility.IsSubDirectoryOf(Path.Combine(dir, "Logs", "x.txt"), dir));
