@@ -85,16 +85,16 @@ namespace LanverelTests
             OnExcelThread(() =>
             {
                 Assert.Equal("Order(last parameter) is not right!", ExcelFunctionWrapper.lanverel("DCE", "i", "2705", "ask"));
-                object bid = Pump(() => ExcelFunctionWrapper.lanverel("DCE", "i", "2705", "bid") is decimal ? ExcelFunctionWrapper.lanverel("DCE", "i", "2705", "bid") : null);
-                decimal offer = (decimal)ExcelFunctionWrapper.lanverel("DCE", "i", "2705", "offer");
-                Assert.Equal(0.5m, offer - (decimal)bid);
+                // cells refreshed together show a one-tick spread
+                Func<string, object> cell = field => ExcelFunctionWrapper.lanverel("DCE", "i", "2705", field);
+                object bid = Pump(() => cell("bid") is decimal && cell("offer") is decimal && (decimal)cell("offer") - (decimal)cell("bid") == 0.5m ? cell("bid") : null);
                 Assert.Equal(10u, ExcelFunctionWrapper.lanverel("DCE", "i", "2705", "bidvol"));
                 Assert.Equal(12u, ExcelFunctionWrapper.lanverel("DCE", "i", "2705", "offervol"));
                 Assert.Equal(780m, ExcelFunctionWrapper.lanverel("DCE", "i", "2705", "stl"));
                 Assert.IsType<decimal>(ExcelFunctionWrapper.lanverel("DCE", "i", "2705", "last"));
                 Assert.IsType<uint>(ExcelFunctionWrapper.lanverel("DCE", "i", "2705", "lastvol"));
                 Pump(() => (uint)ExcelFunctionWrapper.lanverel("DCE", "i", "2705", "total") > 0 ? "" : null);
-                Pump(() => ExcelFunctionWrapper.lanverel("DCE", "i", "2705", "bid").Equals(bid) ? null : "");
+                Pump(() => cell("bid").Equals(bid) ? null : "");
             });
         }
 

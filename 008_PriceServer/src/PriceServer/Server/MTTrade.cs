@@ -52,12 +52,12 @@ namespace ExcelPriceRTD
         public MTTrade(string orderPrefix, int orderSeed)
         {
             this.LanverelAPI = new Tradexapi(this, orderPrefix, orderSeed);
-            this.LanverelAPI.ConnectTrade("127.0.0.1", 56788);
             DicOrders = new ConcurrentDictionary<string, pbOrderInfo>();
             DicFills = new ConcurrentDictionary<string, pbFillInfo>();
             QueueOrders = new ConcurrentQueue<string>();
             QueueFills = new ConcurrentQueue<string>();
             TradeManualRES = new ManualResetEventSlim(false, 1000);
+            this.LanverelAPI.ConnectTrade("127.0.0.1", 56788);
         }
 
         
