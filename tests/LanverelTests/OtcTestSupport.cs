@@ -57,15 +57,20 @@ namespace LanverelTests
         public void AsyncMessageBox(string caption, string text) { }
         public void OnForceLogout() { }
 
-        // The next order update that matches, skipping the others.
         public pbOrderInfo NextOrder(Func<pbOrderInfo, bool> match)
         {
-            pbOrderInfo order;
-            while (Orders.TryTake(out order, 15000))
+            return Next(Orders, match);
+        }
+
+        // The next update that matches, skipping the others.
+        public static T Next<T>(BlockingCollection<T> updates, Func<T, bool> match)
+        {
+            T update;
+            while (updates.TryTake(out update, 15000))
             {
-                if (match(order)) return order;
+                if (match(update)) return update;
             }
-            throw new TimeoutException("no matching order update");
+            throw new TimeoutException("no matching update");
         }
     }
 

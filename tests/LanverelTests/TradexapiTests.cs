@@ -69,12 +69,7 @@ namespace LanverelTests
 
         public pbOrderInfo NextOrder(Func<pbOrderInfo, bool> match)
         {
-            pbOrderInfo order;
-            while (Orders.TryTake(out order, 15000))
-            {
-                if (match(order)) return order;
-            }
-            throw new TimeoutException("no matching order update");
+            return RecordingListener.Next(Orders, match);
         }
 
         public static Tradexapi Connect(RecordingTradeListener listener, int tradePort = 56788, int marketPort = 56789)
