@@ -10,18 +10,28 @@ namespace LanverelTests
     [Collection("OTC")]
     public class ClientStartTests
     {
-        // Starts LanverelClient_CN.exe the way a user does, with its application data in a folder of the test's own.
-        static Process StartClient(string arguments, out string appData)
+        // Runs LanverelClient_CN.exe the way a user does, with its application data in a folder of the test's own,
+        // and kills it once the checks are done.
+        static void RunClient(string arguments, Action<Process, string> whileRunning)
         {
             string home = Path.Combine(Path.GetTempPath(), "lanverel-start-" + Guid.NewGuid().ToString("N"));
-            appData = Path.Combine(home, "Lanverel");
             var start = new ProcessStartInfo("mono", "LanverelClient_CN.exe " + arguments)
             {
                 WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
                 UseShellExecute = false,
             };
             start.EnvironmentVariables["XDG_CONFIG_HOME"] = home;
-            return Process.Start(start);
+            using (Process client = Process.Start(start))
+            {
+                try
+                {
+                    whileRunning(client, Path.Combine(home, "Lanverel"));
+                }
+                finally
+                {
+                    client.Kill();
+                }
+            }
         }
 
         static string MtLogWith(string appData, string text)
@@ -32,46 +42,30 @@ namespace LanverelTests
         [Fact]
         public void StartWritesTheLogsAndRecordsFileAccess()
         {
-            string appData;
-            using (Process client = StartClient("", out appData))
+            RunClient("", (client, appData) =>
             {
-                try
-                {
-                    string mtLog = MtLogWith(appData, "File Name : LanverelClient_CN.exe | Hash Values : ");
-                    Assert.Contains("MultiLanverel Version=", mtLog);
-                    Assert.False(client.HasExited);
+                string mtLog = MtLogWith(appData, "File Name : LanverelClient_CN.exe | Hash Values : ");
+                Assert.Contains("MultiLanverel Version=", mtLog);
+                Assert.False(client.HasExited);
 
-                    File.WriteAllText(Path.Combine(appData, "recorded.txt"), "x");
-                    File.WriteAllText(Path.Combine(appData, "Logs", "ignored.txt"), "x");
-                    string accessLog = WaitFor(() => Directory.GetFiles(Path.Combine(appData, "Logs", "FileAccessLogs"), "AppData_*").Select(ReadShared)
-                        .FirstOrDefault(s => s.Contains("recorded.txt")));
-                    Assert.DoesNotContain("ignored.txt", accessLog);
-                    Assert.Single(Directory.GetFiles(Path.Combine(appData, "Logs", "FileAccessLogs"), "Executabe_*"));
-                }
-                finally
-                {
-                    client.Kill();
-                }
-            }
+                File.WriteAllText(Path.Combine(appData, "recorded.txt"), "x");
+                File.WriteAllText(Path.Combine(appData, "Logs", "ignored.txt"), "x");
+                string accessLog = WaitFor(() => Directory.GetFiles(Path.Combine(appData, "Logs", "FileAccessLogs"), "AppData_*").Select(ReadShared)
+                    .FirstOrDefault(s => s.Contains("recorded.txt")));
+                Assert.DoesNotContain("ignored.txt", accessLog);
+                Assert.Single(Directory.GetFiles(Path.Combine(appData, "Logs", "FileAccessLogs"), "Executabe_*"));
+            });
         }
 
         // -do1 -ou<user> -op<pass>: the client logs in to the OTC server (the stand-in) at start.
         [Fact]
         public void StartWithOtcLoginLogsInAndShowsTheAccounts()
         {
-            string appData;
-            using (Process client = StartClient("-do1 -outrader1 -oppass1", out appData))
+            RunClient("-do1 -outrader1 -oppass1", (client, appData) =>
             {
-                try
-                {
-                    string mtLog = MtLogWith(appData, "OTC: logged in, accounts T1-A, T1-B");
-                    Assert.Contains("OTC: Data unpacked", mtLog);
-                }
-                finally
-                {
-                    client.Kill();
-                }
-            }
+                string mtLog = MtLogWith(appData, "OTC: logged in, accounts T1-A, T1-B");
+                Assert.Contains("OTC: Data unpacked", mtLog);
+            });
         }
 
         internal static string ReadShared(string path)
