@@ -218,6 +218,7 @@ namespace LanverelTests
                 Assert.Equal(3, client.GetSteps("13500.0", "13507.5", "2.5", 10));
                 Assert.Equal(-2, client.GetSteps("105.5", "105.4", "0.05", 100));
                 Assert.Equal(16, client.GetSteps("1.00", "1.16", "0.01", 32));   // 32nds: 1.16 is 1 and 16/32
+                Assert.Equal(5, client.GetSteps("105.50", "105.75", "SGX", "FEF", "JAN27"));
             }
             finally
             {

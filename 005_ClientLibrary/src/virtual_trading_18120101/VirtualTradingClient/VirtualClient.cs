@@ -1574,7 +1574,11 @@ namespace VirtualTradingClient
 
         public int GetSteps(string basePriceString, string priceString, string exchangeName, string contractName, string contractDate)
         {
-            return 0;
+            lock (m_clientLock)
+            {
+                pbCommodityInfo commodity = GetCommodity(RevertExchange(exchangeName), RevertContract(contractName));
+                return GetSteps(basePriceString, priceString, commodity.TickSize, commodity.TicksPerPoint);
+            }
         }
 
         public List<String> GetPrices(string exchangeName, string contractName, string price, int begin, int steps)
