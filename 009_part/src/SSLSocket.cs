@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -212,6 +213,7 @@ namespace SelvaRia.SSLNet
                 try
                 {
                     Close();
+                    _stream = null;
 
                     if (UseProxy == false)
                     {
@@ -422,7 +424,7 @@ namespace SelvaRia.SSLNet
                     try
                     {
                         _clientCertificate = X509Certificate.CreateFromCertFile(_clientCertFileName);
-                        if (certificate.Equals(_clientCertificate))
+                        if (certificate.GetRawCertData().SequenceEqual(_clientCertificate.GetRawCertData()))
                             return true;
                     }
                     catch (Exception)
@@ -456,7 +458,7 @@ namespace SelvaRia.SSLNet
 
                     try
                     {
-                        if (certificate.Equals(_serverCertificate))
+                        if (certificate.GetRawCertData().SequenceEqual(_serverCertificate.GetRawCertData()))
                         {
                             System.Diagnostics.Trace.WriteLine("SSLSocket: server certificate verified.");
                             return true;
@@ -571,11 +573,11 @@ namespace SelvaRia.SSLNet
                 //Buffer for holding Data
                 Byte[] buffer = new Byte[2048];
                 int bytes = -1;
+                Decoder decoder = Encoding.UTF8.GetDecoder();
                 do
                 {
                     bytes = Read(buffer, 0, buffer.Length);
 
-                    Decoder decoder = Encoding.UTF8.GetDecoder();
                     char[] chars = new char[decoder.GetCharCount(buffer, 0, bytes)];
                     decoder.GetChars(buffer, 0, bytes, chars, 0);
                     messageData.Append(chars);
@@ -585,6 +587,7 @@ namespace SelvaRia.SSLNet
             }
             catch (Exception e)
             {
+                throw;
             }
             return messageData.ToString();
         }
@@ -599,7 +602,7 @@ namespace SelvaRia.SSLNet
             }
             catch (Exception e)
             {
-
+                throw;
             }
         }
 

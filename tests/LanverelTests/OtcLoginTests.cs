@@ -1,6 +1,15 @@
+using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Threading;
 using System.Windows.Forms;
+using SelvaRia.SSLNet;
 using TradingPlatformCommons.Data;
 using VirtualTradingClient;
 using WlmTrader.Controls.Forms;
@@ -93,6 +102,72 @@ namespace LanverelTests
                 string text = Ui.Invoke(form, () => form.Controls["status"].Text);
                 return text.StartsWith(start) ? text : null;
             }, 40);
+        }
+    }
+}
+
+namespace LanverelTests
+{
+    public class SslSocketTests
+    {
+        // The project's own TLS sides, as the OTC server and VirtualClient join them: text in two TLS records, a link
+        // that breaks mid-message or under a write, and the same socket connecting again to a port where nothing listens.
+        [Fact]
+        public void SslTextAndBrokenLinks()
+        {
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            var server = new SslSocket();
+            Assert.True(server.Start(IPAddress.Loopback, 9621, "SelvaRiaServer", Path.Combine(dir, "SelvaRiaServer.pfx")));
+            var accepted = new BlockingCollection<SslSocket>();
+            AsyncCallback accept = null;
+            accept = ar =>
+            {
+                try
+                {
+                    SslSocket socket = server.EndAccept(ar);
+                    server.BeginAccept(accept, null);
+                    socket.BeginAuthenticateAsServer(x => accepted.Add(socket));
+                }
+                catch (ObjectDisposedException) { }
+            };
+            server.BeginAccept(accept, null);
+            var certificate = new X509Certificate(Path.Combine(dir, "Lanverel.cer"));
+            Func<SslSocket> connect = () =>
+            {
+                var socket = new SslSocket();
+                socket.Connect("127.0.0.1", 9621, "SelvaRiaServer", certificate);
+                return socket;
+            };
+
+            SslSocket client = connect();
+            SslSocket peer;
+            Assert.True(accepted.TryTake(out peer, 10000));
+            byte[] text = Encoding.UTF8.GetBytes("价格<EOF>");
+            peer.GetStream().SslWrite(text.Take(1).ToArray());
+            Thread.Sleep(200);
+            peer.GetStream().SslWrite(text.Skip(1).ToArray());
+            Assert.Equal("价格<EOF>", client.GetStream().SslRead());
+
+            peer.GetStream().SslWrite(Encoding.UTF8.GetBytes("part"));
+            Thread.Sleep(200);
+            peer.Client.LingerState = new LingerOption(true, 0);
+            peer.Client.Close();
+            Assert.ThrowsAny<Exception>(() => client.GetStream().SslRead());
+
+            SslSocket second = connect();
+            Assert.True(accepted.TryTake(out peer, 10000));
+            peer.Close();
+            Assert.ThrowsAny<Exception>(() =>
+            {
+                for (int i = 0; i < 10; i++)
+                {
+                    second.GetStream().SslWrite(text);
+                    Thread.Sleep(100);
+                }
+            });
+
+            server.Stop();
+            Assert.Throws<SocketException>(() => second.Connect("127.0.0.1", 9621, "SelvaRiaServer", certificate));
         }
     }
 }
