@@ -148,6 +148,10 @@ namespace Lanverel.API
                 int readSize = InnerStream.Read(rawBytes, readPos, leftReadSize); ;
                 if (readSize == 0)
                 {
+                    if (readPos == 0)
+                    {
+                        return new byte[0];     // the peer closed after its last block: end of stream
+                    }
                     throw new Exception();
                 }
 

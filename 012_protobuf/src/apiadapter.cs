@@ -63,6 +63,10 @@ namespace Lanverel.API.ProtoBufNet
 
             m_Server.Stop();
             m_Server = null;
+            if (m_Master != null)
+            {
+                m_Master.Close();   // ends the session's reader
+            }
         }
 
 

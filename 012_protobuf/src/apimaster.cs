@@ -42,45 +42,52 @@ namespace Lanverel.API.ProtoBufNet
 
         public void Start(string IP, int port, string apiID)
         {
-            try
+            lock (m_Clients)
             {
-                if (m_Clients.ContainsKey(apiID))
+                try
                 {
-                    TcpClient client = m_Clients[apiID].m_Client;
-                    if (client != null)
+                    if (m_Clients.ContainsKey(apiID))
                     {
-                        client.Close();
+                        TcpClient client = m_Clients[apiID].m_Client;
+                        if (client != null)
+                        {
+                            client.Close();
+                        }
                     }
+
+                    ClientInfo clientInfo = new ClientInfo(IP, port, apiID);
+
+                    Console.WriteLine("Master: connected to API {0} ...", clientInfo.m_APIID);
+
+                    m_Clients[clientInfo.m_APIID] = clientInfo;
+
+                    ThreadPool.QueueUserWorkItem(RunAsClient, clientInfo);
                 }
-
-                ClientInfo clientInfo = new ClientInfo(IP, port, apiID);
-
-                Console.WriteLine("Master: connected to API {0} ...", clientInfo.m_APIID);
-
-                m_Clients[clientInfo.m_APIID] = clientInfo;
-
-                ThreadPool.QueueUserWorkItem(RunAsClient, clientInfo);
-            }
-            catch (Exception ex)
-            {
-                Console.WriteLine("Master: {0}", ex.Message);
+                catch (Exception ex)
+                {
+                    Console.WriteLine("Master: {0}", ex.Message);
+                }
             }
         }
 
         public void End()
         {
-            foreach (string apiID in m_Clients.Keys)
+            lock (m_Clients)
             {
-                ClientInfo cinfo = m_Clients[apiID];
-                pbUnregister unreg = new pbUnregister();
-                unreg.APIID = cinfo.m_APIID;
-                SendMessage(unreg, apiID);
-
-                if (cinfo.m_Client != null)
+                foreach (string apiID in m_Clients.Keys)
                 {
-                    cinfo.m_Client.Close();
-                    cinfo.m_Client = null;
+                    ClientInfo cinfo = m_Clients[apiID];
+                    pbUnregister unreg = new pbUnregister();
+                    unreg.APIID = cinfo.m_APIID;
+                    SendMessage(unreg, apiID);
+
+                    if (cinfo.m_Client != null)
+                    {
+                        cinfo.m_Client.Close();
+                        cinfo.m_Client = null;
+                    }
                 }
+                m_Clients.Clear();
             }
 
             Console.WriteLine("Master: closed");
@@ -104,9 +111,20 @@ namespace Lanverel.API.ProtoBufNet
 
                 targetAPI.m_Client = null;
 
-                Thread.Sleep(100);
-                //try reconnect.....
-                Start(targetAPI.m_ServerIP, targetAPI.m_ServerPort, targetAPI.m_APIID);
+                while (true)
+                {
+                    Thread.Sleep(100);
+                    lock (m_Clients)
+                    {
+                        ClientInfo current;
+                        if (!m_Clients.TryGetValue(targetAPI.m_APIID, out current) || current != targetAPI)
+                        {
+                            return;     // connected again, replaced by another Start, or ended
+                        }
+                        //try reconnect.....
+                        Start(targetAPI.m_ServerIP, targetAPI.m_ServerPort, targetAPI.m_APIID);
+                    }
+                }
             }
         }
 

@@ -40,15 +40,34 @@ namespace LanverelTests
             adapter.SendMessage(new pbOrderInfo { APIID = "API1", OrderID = "S1" }, "master");
             Assert.Equal("API1:pbOrderInfo", fromAdapter.Take());
 
-            adapter.End();
-            Assert.Equal("API1:pbConnectionInfo", fromAdapter.Take());
             master.End();
             Assert.IsType<pbUnregister>(fromMaster.Take());
+
+            // End tells the master and closes its link; writing on a closed link fails
+            using (var last = new TcpClient("127.0.0.1", 9611))
+            {
+                NetworkStream stream = last.GetStream();
+                stream.ReadTimeout = 10000;
+                pbMessageAdapter.Write(stream, new pbSubscribe { APIID = "API1", ContractName = "sc" });
+                Assert.True(fromMaster.TryTake(out _, 10000));
+                adapter.End();
+                Assert.IsType<pbConnectionInfo>(pbMessageAdapter.Read(stream));
+                Assert.Throws<EndOfStreamException>(() => pbMessageAdapter.Read(stream));
+                Assert.ThrowsAny<IOException>(() =>
+                {
+                    for (int i = 0; i < 10; i++)
+                    {
+                        pbMessageAdapter.Write(stream, new pbSubscribe { APIID = "API1" });
+                        Thread.Sleep(100);
+                    }
+                });
+            }
         }
 
-        // A master whose adapter goes away connects again.
+        // A master keeps one link to each adapter: a second Start replaces it, an adapter that goes away for a while is
+        // connected again, and End stops it.
         [Fact]
-        public void MasterReconnectsWhenTheAdapterGoes()
+        public void MasterKeepsOneLinkToTheAdapterUntilEnd()
         {
             var listener = new TcpListener(IPAddress.Loopback, 9612);
             listener.Start();
@@ -56,14 +75,30 @@ namespace LanverelTests
             var master = new pbAPIMaster();
             master.ReceiveMessage += (message, sender) => fromAdapter.Add(message);
             master.Start("127.0.0.1", 9612, "API2");
-            using (TcpClient first = listener.AcceptTcpClient())
-            {
-                pbMessageAdapter.Write(first.GetStream(), new pbConnectionInfo { APIID = "API2", TradeLink = LinkStates.Ready });
-                Assert.Equal(LinkStates.Ready, ((pbConnectionInfo)fromAdapter.Take()).TradeLink);
-            }
-            Task<TcpClient> second = listener.AcceptTcpClientAsync();
-            Assert.True(second.Wait(10000));
-            second.Result.Close();
+            TcpClient first = listener.AcceptTcpClient();
+            pbMessageAdapter.Write(first.GetStream(), new pbConnectionInfo { APIID = "API2", TradeLink = LinkStates.Ready });
+            Assert.Equal(LinkStates.Ready, ((pbConnectionInfo)fromAdapter.Take()).TradeLink);
+
+            master.Start("127.0.0.1", 9612, "API2");
+            TcpClient second = listener.AcceptTcpClient();
+            Thread.Sleep(1000);
+            Assert.False(listener.Pending());
+
+            listener.Stop();
+            second.Close();
+            Thread.Sleep(500);
+            listener = new TcpListener(IPAddress.Loopback, 9612);
+            listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+            listener.Start();
+            Task<TcpClient> third = listener.AcceptTcpClientAsync();
+            Assert.True(third.Wait(10000));
+
+            master.End();
+            Assert.IsType<pbUnregister>(pbMessageAdapter.Read(third.Result.GetStream()));
+            Thread.Sleep(1000);
+            Assert.False(listener.Pending());
+            first.Close();
+            third.Result.Close();
             listener.Stop();
         }
     }
@@ -105,9 +140,12 @@ namespace LanverelTests
             Assert.Equal(3, clientStream.Read(buffer, 0, buffer.Length));
             Assert.Equal("ack", Encoding.UTF8.GetString(buffer, 0, 3));
 
-            // the peer is gone
+            // the peer closes after its last block: the reader copies to the end
+            clientStream.Write(answer, 0, answer.Length);
             client.Close();
-            Assert.Throws<IOException>(() => serverStream.Read(buffer, 0, buffer.Length));
+            var rest = new MemoryStream();
+            serverStream.CopyTo(rest);
+            Assert.Equal("ack", Encoding.UTF8.GetString(rest.ToArray()));
             server.Close();
         }
 

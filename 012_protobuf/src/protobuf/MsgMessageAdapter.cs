@@ -21,6 +21,10 @@ namespace Lanverel.API.ProtoBufNet
                 byte[] paras = reader.ReadBytes(len);
 
                 Type ttype = Type.GetType(type);
+                if (!typeof(pbMessage).IsAssignableFrom(ttype))
+                {
+                    throw new InvalidDataException("not a message type: " + type);
+                }
                 using (Stream stream = new MemoryStream(paras, 0, paras.Length))
                 {
                     msg = (pbMessage)RuntimeTypeModel.Default.Deserialize(stream, null, ttype);
@@ -61,6 +65,7 @@ namespace Lanverel.API.ProtoBufNet
             catch (Exception ex)
             {
                 Console.WriteLine(ex.Message);
+                throw;
             }
         }
     }
