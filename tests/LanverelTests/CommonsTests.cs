@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -168,6 +169,37 @@ namespace LanverelTests
             byte[] info = pbMessage.GetBytes(new pbConnectionInfo { APIID = "GW", PriceLink = LinkStates.Ready, LastError = "none" });
             Assert.Equal(LinkStates.Ready, ((pbConnectionInfo)pbMessage.GetMessage(info, 0, info.Length)).PriceLink);
             Assert.Null(pbMessage.GetMessage(Encoding.UTF8.GetBytes("\x07Unknown"), 0, 8));
+
+            // a call's arguments keep their places, also a null one, and a call may have none
+            var call = new pbHubReqNonInterfaceMethod { APIID = "GW", MethodName = "Ping", Arguments = new object[] { 1.5, null, "x" } };
+            byte[] callBytes = pbMessage.GetBytes(call);
+            Assert.Equal(new object[] { 1.5, null, "x" }, ((pbHubReqNonInterfaceMethod)pbMessage.GetMessage(callBytes, 0, callBytes.Length)).Arguments);
+            callBytes = pbMessage.GetBytes(new pbHubReqNonInterfaceMethod { APIID = "GW", MethodName = "Ping", Arguments = new object[0] });
+            var none = (pbHubReqNonInterfaceMethod)pbMessage.GetMessage(callBytes, 0, callBytes.Length);
+            Assert.Empty(none.Arguments);
+            Assert.Empty(none.Types);
+
+            var rates = new CommissionRates { CommissionPerLot = new Dictionary<OrderOpenOrClose, decimal> { { OrderOpenOrClose.Open, 2.5m } },
+                CommissionPerValue = new Dictionary<OrderOpenOrClose, decimal> { { OrderOpenOrClose.CloseToday, 0.0001m } } };
+            byte[] contract = pbMessage.GetBytes(new pbUserContractInfo { APIID = "GW", AccountName = "8001", ExchangeName = "SHFE", ContractName = "cu", ContractDate = "2702", CommissionRates = rates });
+            CommissionRates copied = ((pbUserContractInfo)pbMessage.GetMessage(contract, 0, contract.Length)).CommissionRates;
+            Assert.Equal(2.5m, copied.CommissionPerLot[OrderOpenOrClose.Open]);
+            Assert.Equal(0.0001m, copied.CommissionPerValue[OrderOpenOrClose.CloseToday]);
+        }
+
+        [Fact]
+        public void PbMessagesCompareAndCopy()
+        {
+            var bid = new List<pbPriceItem> { new pbPriceItem("100", 2) };
+            var quote = new pbPriceInfo { BidDOM = bid, Total = new pbPriceItem(5) };
+            Assert.True(quote.Equals(new pbPriceInfo { BidDOM = bid, Total = new pbPriceItem(5) }));
+            Assert.False(quote.Equals(new pbPriceInfo { BidDOM = bid, Total = new pbPriceItem(5), Last = new pbPriceItem("101", 1) }));
+
+            var account = new pbAccountInfo { TraderAccount = "8001" };
+            account.HardEquities["USD"] = 100;
+            pbAccountInfo copy = account.GetCopy();
+            copy.HardEquities["USD"] = 50;
+            Assert.Equal(100, account.HardEquities["USD"]);
         }
 
         [Fact]

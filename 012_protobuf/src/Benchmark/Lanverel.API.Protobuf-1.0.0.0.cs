@@ -120,7 +120,9 @@ namespace Lanverel.API.ProtoBufNet {
         [ProtoContract]
         public class CommissionRates
         {
+            [ProtoMember(1)]
             public Dictionary<OrderOpenOrClose, decimal> CommissionPerLot { get; set; }
+            [ProtoMember(2)]
             public Dictionary<OrderOpenOrClose, decimal> CommissionPerValue { get; set; }
         }
 		[ProtoContract]
@@ -780,7 +782,7 @@ namespace Lanverel.API.ProtoBufNet {
 					    foreach	(object	obj	in value) {
 						    if (obj == null) { 	// null type
 							    newTypeList.Add("null");
-							    newList.Add(null);
+							    newList.Add(new byte[0]);
 						    }
 						    else if	(obj is	Double)	{ // double type
 							    newTypeList.Add("double");
@@ -806,7 +808,11 @@ namespace Lanverel.API.ProtoBufNet {
 			    }
 
                 #region Constructors
-                public pbHubReqNonInterfaceMethod() : base() {}
+                public pbHubReqNonInterfaceMethod() : base()
+                {
+                    ArgumentTypeList = new List<string>();
+                    ArgumentList = new List<byte[]>();
+                }
                 #endregion
         	}
 		    #endregion

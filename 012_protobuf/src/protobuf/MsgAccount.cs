@@ -88,7 +88,9 @@ namespace Lanverel.API.ProtoBufNet
 
         public pbAccountInfo GetCopy()
         {
-            return (pbAccountInfo)MemberwiseClone();
+            pbAccountInfo copy = (pbAccountInfo)MemberwiseClone();
+            copy.HardEquities = new Dictionary<string, double>(HardEquities);
+            return copy;
         }
 
         public double USD { get; set; }

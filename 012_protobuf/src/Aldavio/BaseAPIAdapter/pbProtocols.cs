@@ -444,13 +444,13 @@ namespace Lanverel.API.ProtoBufNet
             if (obj.GetType() == typeof(pbPriceInfo))
             {
                 pbPriceInfo c = (pbPriceInfo)obj;
-                if (!Last.Equals(c.Last)) return false;
-                if (!Total.Equals(c.Total)) return false;
-                if (!High.Equals(c.High)) return false;
-                if (!Low.Equals(c.Low)) return false;
-                if (!Opening.Equals(c.Opening)) return false;
-                if (!Closing.Equals(c.Closing)) return false;
-                if (!PrevSettlement.Equals(c.PrevSettlement)) return false;
+                if (!object.Equals(Last, c.Last)) return false;
+                if (!object.Equals(Total, c.Total)) return false;
+                if (!object.Equals(High, c.High)) return false;
+                if (!object.Equals(Low, c.Low)) return false;
+                if (!object.Equals(Opening, c.Opening)) return false;
+                if (!object.Equals(Closing, c.Closing)) return false;
+                if (!object.Equals(PrevSettlement, c.PrevSettlement)) return false;
                 if (MtMPrice != c.MtMPrice) return false;
                 if (MtMContracts != c.MtMContracts) return false;
                 if (BidDOM == null && c.BidDOM != null) return false;
