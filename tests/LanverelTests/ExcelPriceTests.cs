@@ -4,6 +4,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
+using ExcelDna.Integration.Rtd;
 using ExcelPriceRTD;
 using Xunit;
 
@@ -95,6 +96,35 @@ namespace LanverelTests
                 Assert.IsType<uint>(ExcelFunctionWrapper.lanverel("DCE", "i", "2705", "lastvol"));
                 Pump(() => (uint)ExcelFunctionWrapper.lanverel("DCE", "i", "2705", "total") > 0 ? "" : null);
                 Pump(() => cell("bid").Equals(bid) ? null : "");
+            });
+        }
+
+        class NoUpdates : IRTDUpdateEvent
+        {
+            public void UpdateNotify() { }
+        }
+
+        // Excel ends the RTD server and starts it again: the new server's cells show prices too.
+        [Fact]
+        public void RestartedRtdServerShowsPrices()
+        {
+            OnExcelThread(() =>
+            {
+                var first = new StaticRtd();
+                first.ServerStart(new NoUpdates());
+                first.ServerTerminate();
+                var second = new StaticRtd();
+                second.ServerStart(new NoUpdates());
+                Array topic = new[] { "SHFE", "rb", "2705", "offer" };
+                bool newValues = true;
+                second.ConnectData(9001, ref topic, ref newValues);
+                Pump(() =>
+                {
+                    int count = 0;
+                    Array results = second.RefreshData(ref count);
+                    return Enumerable.Range(0, count).Any(i => Equals(results.GetValue(0, i), 9001) && results.GetValue(1, i) is decimal) ? "" : null;
+                });
+                second.ServerTerminate();
             });
         }
 

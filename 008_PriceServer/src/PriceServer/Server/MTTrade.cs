@@ -65,7 +65,7 @@ namespace ExcelPriceRTD
         public void OnOrderUpdated(ITradeAPI tradeAPI,
           pbOrderInfo order)
         {
-            if (DicOrders.ContainsKey(order.ClientOrderID) == false)
+            if (DicOrders.TryAdd(order.ClientOrderID, order)) //the entry is there before its ID is queued
             {
                 QueueOrders.Enqueue(order.ClientOrderID);
             }
@@ -75,7 +75,7 @@ namespace ExcelPriceRTD
         public void OnFillReceived(ITradeAPI tradeAPI,
           pbFillInfo fill)
         {
-            if (DicFills.ContainsKey(fill.FillID) == false)
+            if (DicFills.TryAdd(fill.FillID, fill)) //the entry is there before its ID is queued
             {
                 QueueFills.Enqueue(fill.FillID);
             }

@@ -38,9 +38,9 @@ namespace ExcelPriceRTD
         {
             m_NoResult = "";
             m_NoPriceInfo = "";
-            DicPrices = new Dictionary<string, pbPriceInfo>();
             if(lanverelApi == null)
             {
+                DicPrices = new ConcurrentDictionary<string, pbPriceInfo>();   // one for the one price link, whose listener is the first MTPrices
                 lanverelApi = new Tradexapi(this, "OrderIndex",100);
                 lanverelApi.ConnectMarket("127.0.0.1", 56789);
             }
@@ -48,7 +48,7 @@ namespace ExcelPriceRTD
         public static CSharpLib.Tradexapi lanverelApi;
         private string m_NoResult;
         private string m_NoPriceInfo;
-        public Dictionary<string, pbPriceInfo> DicPrices { get; set; }
+        public static ConcurrentDictionary<string, pbPriceInfo> DicPrices { get; set; }
 
         #region ITradeAPI Listener
         public void OnPriceUpdated(ITradeAPI tradeAPI, pbPriceInfo priceUpdate)
@@ -468,7 +468,6 @@ namespace ExcelPriceRTD
                         mttrade.RunningOrderFunction = true;
                     }
                     List<string> queueOrdersToRemove = new List<string>();
-                    bool bothRemoveOrNot = true;
 
                     string orderQueueID;
 
@@ -486,7 +485,6 @@ namespace ExcelPriceRTD
 
                                     if (VBAFunc(pborder.Status.ToString(), pborder.OrderID, pborder.TraderAccount, pborder.ClientOrderID, pborder.ExchangeName, pborder.ContractName, pborder.ContractDate, pborder.Side.ToString(), pborder.Type.ToString(), pborder.Lots.ToString(), pborder.Price1, pborder.Price2, pborder.AmountFilled.ToString(), pborder.AveragePrice, (pborder.Lots - pborder.AmountFilled).ToString(), pborder.OpenClose.ToString(), pborder.HedgeFlag.ToString()) == false)
                                     {
-                                        bothRemoveOrNot = false;
                                         break;
                                     }
                                 }
@@ -574,7 +572,6 @@ namespace ExcelPriceRTD
                                         multipleParams.Remove(multipleParams.Length - 1, 1);
                                     if (VBAFunc(multipleParams.ToString()) == false)
                                     {
-                                        bothRemoveOrNot = false;
                                         break;
                                     }
                                 }
@@ -584,19 +581,15 @@ namespace ExcelPriceRTD
                             catch (Exception)
                             {
                                 mttrade.VBAOrderFunction = null;
-                                bothRemoveOrNot = false;
                                 break;
                             }
                         }
+                        else
+                            mttrade.QueueOrders.TryDequeue(out orderQueueID); //no order to post under this ID
                     }
-                    if (bothRemoveOrNot)
-                        mttrade.DicOrders.Clear();
-                    else
-                    {
-                        pbOrderInfo ret;
-                        foreach (string queueOrderIDtoRemove in queueOrdersToRemove)
-                            mttrade.DicOrders.TryRemove(queueOrderIDtoRemove, out ret);
-                    }
+                    pbOrderInfo ret;
+                    foreach (string queueOrderIDtoRemove in queueOrdersToRemove) //only the posted ones: updates that came meanwhile stay for the next round
+                        mttrade.DicOrders.TryRemove(queueOrderIDtoRemove, out ret);
                     lock (mttrade)
                     {
                         mttrade.RunningOrderFunction = false;
@@ -610,7 +603,6 @@ namespace ExcelPriceRTD
                         mttrade.RunningFillFunction = true;
                     }
                     List<string> queueFillToRemove = new List<string>();
-                    bool bothRemoveOrNot = true;
 
                     string fillQueueID;
                     while (mttrade.QueueFills.TryPeek(out fillQueueID))
@@ -626,7 +618,6 @@ namespace ExcelPriceRTD
 
                                     if (VBAFunc(pbfill.FillID, pbfill.OrderID, pbfill.ClientOrderID, pbfill.TraderAccount, pbfill.ExchangeName, pbfill.ContractName, pbfill.ContractDate, pbfill.Side.ToString(), pbfill.Lots.ToString(), pbfill.Price, pbfill.FilledTime.ToString(), pbfill.OpenClose.ToString(), pbfill.HedgeFlag.ToString()) == false)
                                     {
-                                        bothRemoveOrNot = false;
                                         break;
                                     }
                                 }
@@ -691,7 +682,6 @@ namespace ExcelPriceRTD
                                         multipleParams.Remove(multipleParams.Length - 1, 1);
                                     if (VBAFunc(multipleParams.ToString()) == false)
                                     {
-                                        bothRemoveOrNot = false;
                                         break;
                                     }
                                 }
@@ -702,19 +692,15 @@ namespace ExcelPriceRTD
                             {
                                 Trace.WriteLine("Cause some exception in VBA fills");
                                 mttrade.VBAFillFunction = null;
-                                bothRemoveOrNot = false;
                                 break;
                             }
                         }
+                        else
+                            mttrade.QueueFills.TryDequeue(out fillQueueID); //no fill to post under this ID
                     }
-                    if (bothRemoveOrNot)
-                        mttrade.DicFills.Clear();
-                    else
-                    {
-                        pbFillInfo ret;
-                        foreach (string queueFillToRemove1 in queueFillToRemove)
-                            mttrade.DicFills.TryRemove(queueFillToRemove1, out ret);
-                    }
+                    pbFillInfo ret;
+                    foreach (string queueFillToRemove1 in queueFillToRemove) //only the posted ones: fills that came meanwhile stay for the next round
+                        mttrade.DicFills.TryRemove(queueFillToRemove1, out ret);
                     lock (mttrade)
                     {
                         mttrade.RunningFillFunction = false;
