@@ -53,6 +53,8 @@ namespace LanverelTests
                 Assert.False(status.IsSuccess);
                 Assert.Equal(TradeAPIErrors.API_login_incorrect, status.Error);
                 Assert.Empty(client.GetTraderAccounts());
+                // a password with the characters of XML reaches the server as typed
+                Assert.Equal(TradeAPIErrors.API_login_incorrect, client.Login("trader1", "<pass1>&", "", 30 * 1000).Error);
             }
             finally
             {

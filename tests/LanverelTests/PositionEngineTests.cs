@@ -116,6 +116,17 @@ namespace LanverelTests
             Assert.True(data.Update(Order("O1", OrderStates.Filled, 1, 1)));
             Assert.Equal(new[] { 3, 1 }, new[] { p.ClosableCPosition, p.ClosableCTPosition });
             Assert.Same(p, data.GetPosition(Copper, OrderSides.Buy, PositionType.Speculate));
+
+            // a close order cancelled after a part fill no longer holds its unfilled lots
+            pbOrderInfo close = Order("O3", OrderStates.Working, 3, 0);
+            close.OpenClose = OrderOpenOrClose.Close;
+            Assert.True(data.Update(close));
+            Assert.Equal(0, p.ClosableCPosition);
+            close = close.GetCopy();
+            close.Status = OrderStates.Cancelled;
+            close.AmountFilled = 1;
+            Assert.True(data.Update(close));
+            Assert.Equal(3, p.ClosableCPosition);
         }
 
         [Fact]

@@ -4,7 +4,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using CSharpLib;
 using Lanverel.API.ProtoBufNet;
 using TradingPlatformCommons;
@@ -210,6 +213,38 @@ namespace LanverelTests
             {
                 gateway.Stop();
             }
+        }
+
+        // A keepalive answer that comes too late ends the reading; when the link then breaks, the next keepalive
+        // cannot be written, and both links are connected again.
+        [Fact]
+        public void LinksBrokenUnderTheKeepAliveAreConnectedAgain()
+        {
+            var trade = new TcpListener(IPAddress.Loopback, 56796);
+            var market = new TcpListener(IPAddress.Loopback, 56797);
+            trade.Start();
+            market.Start();
+            var listener = new RecordingTradeListener();
+            var api = new Tradexapi(listener, "K", 1);
+            api.ConnectTrade("127.0.0.1", 56796);
+            api.ConnectMarket("127.0.0.1", 56797);
+            byte[] lateAnswer = Encoding.UTF8.GetBytes("#0000000013#ACKKeepAlive\n");
+            foreach (TcpClient link in new[] { trade.AcceptTcpClient(), market.AcceptTcpClient() })
+            {
+                link.GetStream().Write(lateAnswer, 0, lateAnswer.Length);
+                Thread.Sleep(300);
+                link.LingerState = new LingerOption(true, 0);
+                link.Close();
+            }
+            Task<TcpClient> tradeAgain = trade.AcceptTcpClientAsync(), marketAgain = market.AcceptTcpClientAsync();
+            Assert.True(tradeAgain.Wait(30000));
+            Assert.True(marketAgain.Wait(30000));
+            api.DisconnectTrade();
+            api.DisconnectMarket();
+            tradeAgain.Result.Close();
+            marketAgain.Result.Close();
+            trade.Stop();
+            market.Stop();
         }
     }
 }

@@ -23,7 +23,7 @@ namespace VirtualTradingCommons
             if (this.ClientCode != null)
             {
                 buffer.Append("<ClientCode>");
-                buffer.Append(this.ClientCode);
+                buffer.Append(System.Security.SecurityElement.Escape(this.ClientCode));
                 buffer.Append("</ClientCode>");
             }
 
@@ -32,7 +32,7 @@ namespace VirtualTradingCommons
                 buffer.Append("<Arguments>");
                 for (int i = 0; i < this.Arguments.Length; i++)
                 {
-                    buffer.Append(this.Arguments[i]);
+                    buffer.Append(System.Security.SecurityElement.Escape(this.Arguments[i]));
                     if (i != this.Arguments.Length - 1)
                     {
                         buffer.Append(Delimiter);
@@ -44,8 +44,8 @@ namespace VirtualTradingCommons
             buffer.Append("</Content>");
             buffer.Append("</NetworkMsg>");
 
-            // &amp; replacement in order to avoid having exceptions when parsing xml.
-            string messageContainer = buffer.Replace("&", "&amp;").ToString();
+            // the values are escaped (&, <, >, quotes) in order to avoid having exceptions when parsing xml.
+            string messageContainer = buffer.ToString();
 
             return messageContainer;
         }

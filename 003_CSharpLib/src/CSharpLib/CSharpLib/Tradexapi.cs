@@ -579,6 +579,10 @@ namespace CSharpLib
                                             Monitor.Enter(marketStream, ref lockTaken);
                                             marketStream.Write(tempBuf4, 0, tempBuf4.Length);
                                         }
+                                        catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException)
+                                        {
+                                            // a broken link: no answer comes, so the check below reconnects
+                                        }
                                         finally
                                         {
                                             if (lockTaken) Monitor.Exit(marketStream);
@@ -723,6 +727,10 @@ namespace CSharpLib
                                         {
                                             Monitor.Enter(tradeStream, ref lockTaken);
                                             tradeStream.Write(tempBuf4, 0, tempBuf4.Length);
+                                        }
+                                        catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException)
+                                        {
+                                            // a broken link: no answer comes, so the check below reconnects
                                         }
                                         finally
                                         {

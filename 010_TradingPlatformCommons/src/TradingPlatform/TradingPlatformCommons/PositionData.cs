@@ -86,8 +86,7 @@ namespace TradingPlatformCommons
             }
 
             int newWorkingLots;
-            if (orderInfo.Status == OrderStates.Filled || orderInfo.Status == OrderStates.Cancelled
-                || orderInfo.Status == OrderStates.Rejected || orderInfo.Status == OrderStates.Working
+            if (orderInfo.Status == OrderStates.Filled || orderInfo.Status == OrderStates.Working
                 || orderInfo.Status == OrderStates.Submitted
                 )
             {
