@@ -23,13 +23,13 @@ namespace AuthenticationCommons
       public int GetBytes(byte[] buffer, int index, int count)
       {
          MemoryStream ms = new MemoryStream(buffer, index, count);
-         BinaryWriter br = new BinaryWriter(ms);
+         BinaryWriter bw = new BinaryWriter(ms);
 
-         br.Write(MessageCode);
-         br.Write(ActivationCode);
-         br.Write(Version);
-         br.Write(Lang);
-         br.Write(Mode);
+         bw.Write(MessageCode);
+         bw.Write(ActivationCode);
+         bw.Write(Version);
+         bw.Write(Lang);
+         bw.Write(Mode);
 
          return (int)ms.Position;
       }
@@ -71,14 +71,14 @@ namespace AuthenticationCommons
       public int GetBytes(byte[] buffer, int index, int count)
       {
          MemoryStream ms = new MemoryStream(buffer, index, count);
-         BinaryWriter br = new BinaryWriter(ms);
+         BinaryWriter bw = new BinaryWriter(ms);
 
-         br.Write(MessageCode);
-         br.Write(Message);
-         br.Write(LatestVersion);
-         br.Write(DownloadURL);
-         br.Write(Rights);
-         br.Write(Brokers);
+         bw.Write(MessageCode);
+         bw.Write(Message);
+         bw.Write(LatestVersion);
+         bw.Write(DownloadURL);
+         bw.Write(Rights);
+         bw.Write(Brokers);
 
          return (int)ms.Position;
       }
