@@ -52,13 +52,13 @@ namespace CSharpLib
         {
             public string IP { get; set; }
             public int Port { get; set; }
-            public bool IsWantToDisconnecet { get; set; }
+            public bool IsWantToDisconnect { get; set; }
 
             public SocketConnection(string ip, int port, bool isDisconn)
             {
                 IP = ip;
                 Port = port;
-                IsWantToDisconnecet = isDisconn;
+                IsWantToDisconnect = isDisconn;
             }
         }
 
@@ -528,9 +528,9 @@ namespace CSharpLib
 
                 if (stackMarketSockets.TryPeek(out socket))
                 {
-                    isDisconnected = socket.IsWantToDisconnecet;
-                    ip = socket.IsWantToDisconnecet ? null : socket.IP;
-                    port = socket.IsWantToDisconnecet ? 0 : socket.Port;
+                    isDisconnected = socket.IsWantToDisconnect;
+                    ip = socket.IsWantToDisconnect ? null : socket.IP;
+                    port = socket.IsWantToDisconnect ? 0 : socket.Port;
 
                     while (stackMarketSockets.TryPop(out socket)) ;
                 }
@@ -567,7 +567,7 @@ namespace CSharpLib
 
                                     KeepAlive = "#" + Encoding.UTF8.GetBytes(KeepAlive).Length.ToString("0000000000") + "#" + KeepAlive;
 
-                                    byte[] tempBuf4 = Encoding.UTF8.GetBytes(KeepAlive);
+                                    byte[] tempBuf = Encoding.UTF8.GetBytes(KeepAlive);
 
 
                                     if (marketStream != null)
@@ -577,7 +577,7 @@ namespace CSharpLib
                                         try
                                         {
                                             Monitor.Enter(marketStream, ref lockTaken);
-                                            marketStream.Write(tempBuf4, 0, tempBuf4.Length);
+                                            marketStream.Write(tempBuf, 0, tempBuf.Length);
                                         }
                                         catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException)
                                         {
@@ -676,9 +676,9 @@ namespace CSharpLib
 
                 if (stackTradeSockets.TryPeek(out socket))
                 {
-                    isDisconnected = socket.IsWantToDisconnecet;
-                    ip = socket.IsWantToDisconnecet ? null : socket.IP;
-                    port = socket.IsWantToDisconnecet ? 0 : socket.Port;
+                    isDisconnected = socket.IsWantToDisconnect;
+                    ip = socket.IsWantToDisconnect ? null : socket.IP;
+                    port = socket.IsWantToDisconnect ? 0 : socket.Port;
 
                     while (stackTradeSockets.TryPop(out socket)) ;
                 }
@@ -718,7 +718,7 @@ namespace CSharpLib
 
                                     KeepAlive = "#" + Encoding.UTF8.GetBytes(KeepAlive).Length.ToString("0000000000") + "#" + KeepAlive;
 
-                                    byte[] tempBuf4 = Encoding.UTF8.GetBytes(KeepAlive);
+                                    byte[] tempBuf = Encoding.UTF8.GetBytes(KeepAlive);
 
                                     if (tradeStream != null)
                                     {
@@ -726,7 +726,7 @@ namespace CSharpLib
                                         try
                                         {
                                             Monitor.Enter(tradeStream, ref lockTaken);
-                                            tradeStream.Write(tempBuf4, 0, tempBuf4.Length);
+                                            tradeStream.Write(tempBuf, 0, tempBuf.Length);
                                         }
                                         catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException)
                                         {
@@ -777,9 +777,9 @@ namespace CSharpLib
             }
         }
 
-        private void DoConnectTrade(string iP, int port)//启动交易连接
+        private void DoConnectTrade(string ip, int port)//启动交易连接
         {
-            tradeIP = iP;
+            tradeIP = ip;
             tradePort = port;
             try
             {
@@ -792,9 +792,9 @@ namespace CSharpLib
 
                     MemoryStream totalRev = new MemoryStream();
                     byte[] buf = new byte[BUFFERSIZE];
-                    BeginReadInfo tradInfo = new BeginReadInfo(tradeStream, tradeClient, buf, totalRev);
+                    BeginReadInfo tradeInfo = new BeginReadInfo(tradeStream, tradeClient, buf, totalRev);
                     tradeStream.BeginRead(buf, 0, buf.Length, new AsyncCallback(ProcessTradeMessage),
-                                          tradInfo);//生成一个异步接收，一有数据收到，使用ProcessTradeMessage处理函数。
+                                          tradeInfo);//生成一个异步接收，一有数据收到，使用ProcessTradeMessage处理函数。
 
                     itradeAPIListener.OnHostConnected(this);
                 }
@@ -813,9 +813,9 @@ namespace CSharpLib
         /// <summary>
         /// 行情连接
         /// </summary>
-        private void DoConnectMarket(string iP, int port)//启动行情连接
+        private void DoConnectMarket(string ip, int port)//启动行情连接
         {
-            marketIP = iP;
+            marketIP = ip;
             marketPort = port;
             try
             {
@@ -827,8 +827,8 @@ namespace CSharpLib
                     marketStream = marketClient.GetStream();
                     MemoryStream totalRev = new MemoryStream();
                     byte[] buf = new byte[BUFFERSIZE];
-                    BeginReadInfo marInfo = new BeginReadInfo(marketStream, marketClient, buf, totalRev);
-                    marketStream.BeginRead(buf, 0, buf.Length, new AsyncCallback(ProcessMarketMessage), marInfo);
+                    BeginReadInfo marketInfo = new BeginReadInfo(marketStream, marketClient, buf, totalRev);
+                    marketStream.BeginRead(buf, 0, buf.Length, new AsyncCallback(ProcessMarketMessage), marketInfo);
 
                     itradeAPIListener.OnPriceConnected(this);
                 }
@@ -966,11 +966,11 @@ namespace CSharpLib
                         {
 
                             isTradeConnectedByCheck = true;
-                            for (int Index = 0; Index < ((int)(memStream.Position) - 12 - msgLen); Index++)
+                            for (int Index = 0; Index < memStream.Position - 12 - msgLen; Index++)
                             {
                                 memBuffer[Index] = memBuffer[Index + 12 + msgLen];
                             }
-                            memStream.Position = (int)memStream.Position - 12 - msgLen;//当前的MemoryStream的索引
+                            memStream.Position = memStream.Position - 12 - msgLen;//当前的MemoryStream的索引
                         }
                         else if (DateTime.Now.CompareTo(timeOutOfTrade) > 0 && strTradeMessage.StartsWith("ACKKeepAlive"))
                         {
@@ -1051,11 +1051,11 @@ namespace CSharpLib
                                 }
                             }
 
-                            for (int Index = 0; Index < ((int)(memStream.Position) - 12 - msgLen); Index++)
+                            for (int Index = 0; Index < memStream.Position - 12 - msgLen; Index++)
                             {
                                 memBuffer[Index] = memBuffer[Index + 12 + msgLen];
                             }
-                            memStream.Position = (int)(memStream.Position) - 12 - msgLen;
+                            memStream.Position = memStream.Position - 12 - msgLen;
                         }
                         #endregion
                     }
@@ -1496,11 +1496,11 @@ namespace CSharpLib
                         if (DateTime.Now.CompareTo(timeOutOfMarket) <= 0 && strMarketMessage.StartsWith("ACKKeepAlive"))
                         {
                             isMarketConnectedByCheck = true;
-                            for (int Index = 0; Index < ((int)(memStream.Position) - 12 - msgLen); Index++)
+                            for (int Index = 0; Index < memStream.Position - 12 - msgLen; Index++)
                             {
                                 memBuffer[Index] = memBuffer[Index + 12 + msgLen];
                             }
-                            memStream.Position = (int)memStream.Position - 12 - msgLen;//当前的MemoryStream的索引
+                            memStream.Position = memStream.Position - 12 - msgLen;//当前的MemoryStream的索引
 
                         }
                         else if (DateTime.Now.CompareTo(timeOutOfMarket) > 0 && strMarketMessage.StartsWith("ACKKeepAlive"))//已经过了上次Keep规定的时间了
@@ -1534,11 +1534,11 @@ namespace CSharpLib
                                 }
                             }
 
-                            for (int Index = 0; Index < ((int)(memStream.Position) - 12 - msgLen); Index++)
+                            for (int Index = 0; Index < memStream.Position - 12 - msgLen; Index++)
                             {
                                 memBuffer[Index] = memBuffer[Index + 12 + msgLen];
                             }
-                            memStream.Position = (int)memStream.Position - 12 - msgLen;
+                            memStream.Position = memStream.Position - 12 - msgLen;
                         }
                         #endregion
 
@@ -1627,8 +1627,7 @@ namespace CSharpLib
                     priceInfo.Settlement.Price = priceValue;
                     break;
                 case "Total":
-                    int tmpTotalVolume = priceValue == "" ? 0 : Math.Abs(Convert.ToInt32(priceValue));
-                    priceInfo.Total.Volume = (uint)(priceValue == "" ? 0 : tmpTotalVolume);
+                    priceInfo.Total.Volume = (uint)(priceValue == "" ? 0 : Math.Abs(Convert.ToInt32(priceValue)));
                     break;
                 case "Timestamp":
                     DateTimeFormatInfo format = new DateTimeFormatInfo();
