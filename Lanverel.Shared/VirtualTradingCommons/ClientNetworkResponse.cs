@@ -45,9 +45,7 @@ namespace VirtualTradingCommons
             buffer.Append("</NetworkMsg>");
 
             // the values are escaped (&, <, >, quotes) in order to avoid having exceptions when parsing xml.
-            string messageContainer = buffer.ToString();
-
-            return messageContainer;
+            return buffer.ToString();
         }
 
         public int GetBytes(byte[] sendBuffer)
