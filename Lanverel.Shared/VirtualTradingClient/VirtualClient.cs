@@ -310,7 +310,7 @@ namespace VirtualTradingClient
                     m_isInteractive = false;
 
                     // Wait for the download to complete (set in message processing code)
-                    bool tmp = m_downloadDone.WaitOne();
+                    m_downloadDone.WaitOne();
                 }
                 return m_returnedStatus;
             }
@@ -1947,7 +1947,7 @@ namespace VirtualTradingClient
             DateTime prevTime = System.DateTime.Now;
 
             HashSet<ContractFullName> subscribedContracts = new HashSet<ContractFullName>();
-            HashSet<ContractFullName> unsubcribedContracts = new HashSet<ContractFullName>();
+            HashSet<ContractFullName> unsubscribedContracts = new HashSet<ContractFullName>();
 
             while (true)
             {
@@ -2107,7 +2107,7 @@ namespace VirtualTradingClient
                                 m_lastActiveTime = Environment.TickCount;
 
                                 subscribedContracts.Clear();
-                                unsubcribedContracts.Clear();
+                                unsubscribedContracts.Clear();
 
                                 XmlDocument doc = new XmlDocument();
                                 doc.XmlResolver = null;
@@ -2359,7 +2359,7 @@ namespace VirtualTradingClient
                                     }
 
                                     int totalAmountFilled = int.Parse(orderData[13]);
-                                    double filledPetJio = double.Parse(orderData[14]);
+                                    double filledAveragePrice = double.Parse(orderData[14]);
 
                                     updatedOrder.OrderID = orderData[2];
 
@@ -2384,7 +2384,7 @@ namespace VirtualTradingClient
                                     updatedOrder.TraderAccount = orderData[18];
 
                                     updatedOrder.TotalAmountFilled = totalAmountFilled;
-                                    updatedOrder.FilledValue = totalAmountFilled * filledPetJio;
+                                    updatedOrder.FilledValue = totalAmountFilled * filledAveragePrice;
 
                                     if (updatedOrder.AmountFilled > updatedOrder.Lots)
                                     {
@@ -2395,7 +2395,7 @@ namespace VirtualTradingClient
                                     if (totalAmountFilled != oldAmountFilled + oldAmountPending + oldAmountRejected)
                                     {
                                         int newLots = totalAmountFilled - oldAmountFilled - oldAmountPending - oldAmountRejected;
-                                        double newFilledValue = totalAmountFilled * filledPetJio - oldAmountFilled * oldAveragePrice - oldAmountPending * oldPendingAveragePrice - oldAmountRejected * oldRejectedAveragePrice;
+                                        double newFilledValue = totalAmountFilled * filledAveragePrice - oldAmountFilled * oldAveragePrice - oldAmountPending * oldPendingAveragePrice - oldAmountRejected * oldRejectedAveragePrice;
                                         double newPendingValue = oldAmountPending * oldPendingAveragePrice + newFilledValue;
                                         int newAmountPending = oldAmountPending + newLots;
                                         updatedOrder.AmountPending = newAmountPending;
@@ -2661,14 +2661,14 @@ namespace VirtualTradingClient
                                                                         string[] contracts = commodities[j].Split('\t');
 
                                                                         string contractName = contracts[0];
-                                                                        string currencyy = contracts[1];
+                                                                        string commodityCurrency = contracts[1];
                                                                         string tickSize = contracts[2];
                                                                         int ticksPerPoint = int.Parse(contracts[3]);
-                                                                        bool containspointSize = false;
+                                                                        bool containsPointSize = false;
                                                                         double pointSize = 0;
                                                                         if (contracts.Length % 3 == 2)   // name, currency, tickSize, ticksPerPoint, pointSize, then date triplets
                                                                         {
-                                                                            containspointSize = true;
+                                                                            containsPointSize = true;
                                                                             pointSize = double.Parse(contracts[4]);
                                                                         }
 
@@ -2678,17 +2678,17 @@ namespace VirtualTradingClient
                                                                             commodity = new pbCommodityInfo();
                                                                             commodity.ExchangeName = exchange;
                                                                             commodity.ContractName = contractName;
-                                                                            commodity.Currency = currencyy;
+                                                                            commodity.Currency = commodityCurrency;
                                                                             commodity.TickSize = tickSize;
                                                                             commodity.TicksPerPoint = ticksPerPoint;
-                                                                            if (containspointSize)
+                                                                            if (containsPointSize)
                                                                             {
                                                                                 commodity.PointValue = pointSize.ToString();
                                                                             }
                                                                             m_commodityData.Add(exchange + "\\" + contractName, commodity);
                                                                         }
 
-                                                                        for (int n = containspointSize ? 5 : 4; n < contracts.Length; n += 3)
+                                                                        for (int n = containsPointSize ? 5 : 4; n < contracts.Length; n += 3)
                                                                         {
                                                                             string dates = contracts[n];
                                                                             string expiryDate = contracts[n + 1];
@@ -2700,7 +2700,7 @@ namespace VirtualTradingClient
                                                                             contract.ContractDate = dates;
                                                                             contract.ExpiryDate = expiryDate;
                                                                             contract.LastTradeDate = tradeDate;
-                                                                            if (containspointSize)
+                                                                            if (containsPointSize)
                                                                             {
                                                                                 contract.OnePoint = (decimal) pointSize;
                                                                             }
@@ -3382,12 +3382,12 @@ namespace VirtualTradingClient
         {
             lock (m_clientLock)
             {
-                pbOrderInfo countOrder;
-                if (!m_orders.TryGetValue(orderID, out countOrder))
+                pbOrderInfo order;
+                if (!m_orders.TryGetValue(orderID, out order))
                 {
                     return null;
                 }
-                return countOrder;
+                return order;
             }
         }
 
