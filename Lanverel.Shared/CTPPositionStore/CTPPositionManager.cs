@@ -83,10 +83,10 @@ namespace CTPPositionStore {
 				instrumentInfo.Legs = null;
 			} else {
 				instrumentInfo.Legs = new Dictionary<CTPInstrumentInfo, int>();
-				foreach (var eln in legs.Keys) {
-					string[] ln = eln.Split(new char[] { '\\' });
-					instrumentInfo.Legs[AddInstrument(ln[0], ln[1], ln[2], 1, null, false)]
-						= legs[eln];
+				foreach (var legName in legs.Keys) {
+					string[] legNameParts = legName.Split(new char[] { '\\' });
+					instrumentInfo.Legs[AddInstrument(legNameParts[0], legNameParts[1], legNameParts[2], 1, null, false)]
+						= legs[legName];
 				}
 			}
 			return instrumentInfo;
@@ -510,8 +510,7 @@ namespace CTPPositionStore {
 									SortedDictionary<long, CTPFill> destroyFillDict = leg2p.Value[legSide];
 									int destroyRes = kv.Value;
 									destroyedLegs[leg2] = 0;
-									foreach (var destroyFillP in destroyFillDict.Values) {
-										CTPFill destroyFill = destroyFillP;
+									foreach (CTPFill destroyFill in destroyFillDict.Values) {
 										int qty = Math.Min(destroyRes, destroyFill.Lots);
 										destroyFill.Lots -= qty;
 										destroyRes -= qty;
