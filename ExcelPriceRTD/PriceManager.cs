@@ -699,8 +699,8 @@ namespace ExcelPriceRTD
                             mttrade.QueueFills.TryDequeue(out fillQueueID); //no fill to post under this ID
                     }
                     pbFillInfo ret;
-                    foreach (string queueFillToRemove1 in queueFillToRemove) //only the posted ones: fills that came meanwhile stay for the next round
-                        mttrade.DicFills.TryRemove(queueFillToRemove1, out ret);
+                    foreach (string queueFillIDtoRemove in queueFillToRemove) //only the posted ones: fills that came meanwhile stay for the next round
+                        mttrade.DicFills.TryRemove(queueFillIDtoRemove, out ret);
                     lock (mttrade)
                     {
                         mttrade.RunningFillFunction = false;
@@ -810,17 +810,17 @@ namespace ExcelPriceRTD
         public Array RefreshData(ref int topicCount)
         {
             object[,] Results = new object[2, dicPriceDatas.Count];
-            int errorIndex = 0;
+            int index = 0;
             lock (dicPriceDatas)
             {
                 foreach (KeyValuePair<int, PriceQueryInfo> keyValueP in dicPriceDatas)
                 {
                     if (keyValueP.Value.TopicId != -1)
                     {
-                        Results[0, errorIndex] = keyValueP.Key;
-                        Results[1, errorIndex] = MTPricesInfo.GetOrderResult(keyValueP.Value);
+                        Results[0, index] = keyValueP.Key;
+                        Results[1, index] = MTPricesInfo.GetOrderResult(keyValueP.Value);
                     }
-                    errorIndex++;
+                    index++;
                 }
                 topicCount = dicPriceDatas.Count;
             }
