@@ -79,14 +79,14 @@ namespace SelvaRia.SSLNet
             try
             {
                 tcpClient = new TcpClient(proxyIp, proxyPort);
-                var hosting = tcpClient.GetStream();
-                byte[] Buffer = System.Text.Encoding.ASCII.GetBytes("CONNECT " + destinIP + ":" + destinPort.ToString() + " HTTP/1.1" + "\n" + "\n");
-                hosting.Write(Buffer, 0, Buffer.Length);
-                string response_buffering = new System.IO.StreamReader(hosting).ReadLine();
-                if (response_buffering.Contains("200"))
+                var proxyStream = tcpClient.GetStream();
+                byte[] request = System.Text.Encoding.ASCII.GetBytes("CONNECT " + destinIP + ":" + destinPort.ToString() + " HTTP/1.1" + "\n" + "\n");
+                proxyStream.Write(request, 0, request.Length);
+                string response = new System.IO.StreamReader(proxyStream).ReadLine();
+                if (response.Contains("200"))
                     connectionResult = "success";
                 else
-                    connectionResult = "fail, response from proxy = " + response_buffering;
+                    connectionResult = "fail, response from proxy = " + response;
             }
             catch (Exception ex)
             {
@@ -624,11 +624,8 @@ namespace SelvaRia.SSLNet
 
         public void DisplayCertificateInformation()
         {
-            var nowlo = this.LocalCertificate;
-            nowlo = this.LocalCertificate;
-
-            var nowre = this.RemoteCertificate;
-            nowre = this.RemoteCertificate;
+            _ = this.LocalCertificate;
+            _ = this.RemoteCertificate;
         }
 
     }
