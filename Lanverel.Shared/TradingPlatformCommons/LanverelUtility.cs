@@ -117,10 +117,10 @@ namespace TradingPlatformCommons
 
         public static DateTime GetTime(string tzString)
         {
-            DateTime utcNow = DateTime.Now;
-            TimeZoneInfo xxTimeZone = TimeZoneConverter.TZConvert.GetTimeZoneInfo(tzString);
-            DateTime xxTime = TimeZoneInfo.ConvertTime(utcNow, xxTimeZone);
-            return xxTime;
+            DateTime now = DateTime.Now;
+            TimeZoneInfo timeZone = TimeZoneConverter.TZConvert.GetTimeZoneInfo(tzString);
+            DateTime time = TimeZoneInfo.ConvertTime(now, timeZone);
+            return time;
         }
 
         public static void AddLogger(TextWriter tw, LogLevel level = LogLevel.INFO, bool doLogTime = true, bool doLogLogLevel = false)
@@ -192,7 +192,7 @@ namespace TradingPlatformCommons
         public static void FlushLogWithInterval(int intervalMilliseconds)
         {
             FlushLogToStop = false;
-            Thread thread1 = new Thread(new ParameterizedThreadStart((o) =>
+            Thread flushThread = new Thread(new ParameterizedThreadStart((o) =>
             {
                 while (!FlushLogToStop)
                 {
@@ -202,8 +202,8 @@ namespace TradingPlatformCommons
                     FlushLog();
                 }
             }));
-            thread1.IsBackground = true;
-            thread1.Start();
+            flushThread.IsBackground = true;
+            flushThread.Start();
         }
 
         public static void StopFlushLog()
@@ -357,19 +357,19 @@ namespace TradingPlatformCommons
             ms.Seek(0, SeekOrigin.Begin);
             StreamReader sr = new StreamReader(ms);
 
-            XDocument xMD22 = XDocument.Load(sr);
-            XElement root3 = xMD22.Root;
-            IEnumerable<XElement> contractsNode = root3.Elements("broker");
-            foreach (XElement contract in contractsNode)
+            XDocument brokerInfoDocument = XDocument.Load(sr);
+            XElement root = brokerInfoDocument.Root;
+            IEnumerable<XElement> brokerNodes = root.Elements("broker");
+            foreach (XElement broker in brokerNodes)
             {
                 string value = "";
-                var initMargin = contract.Elements("authCode");
-                foreach (var itemMargin in initMargin)
+                var authCodes = broker.Elements("authCode");
+                foreach (var authCode in authCodes)
                 {
-                    value = itemMargin.Value;
+                    value = authCode.Value;
                     break;
                 }
-                BrokerInfo[contract.Element("brokerID").Value + '\x1f' + contract.Element("brokerName").Value] = value;
+                BrokerInfo[broker.Element("brokerID").Value + '\x1f' + broker.Element("brokerName").Value] = value;
 
             }
 
@@ -431,8 +431,8 @@ namespace TradingPlatformCommons
             try
             {
                 XDocument xdoc = XDocument.Load(appConfigFileName);
-                XElement xAgent = xdoc.Root;
-                string value = xAgent.Element("appSettings").Elements("add").First(e => e.Attributes("key").First().Value == key).Attributes("value").First().Value;
+                XElement root = xdoc.Root;
+                string value = root.Element("appSettings").Elements("add").First(e => e.Attributes("key").First().Value == key).Attributes("value").First().Value;
                 return value;
             }
             catch

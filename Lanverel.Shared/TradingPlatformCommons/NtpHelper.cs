@@ -11,7 +11,6 @@ namespace TradingPlatformCommons
 
         public static DateTime GetNetworkTime()
         {
-            string ntpServer = NtpServer;
             byte[] ntpData = new byte[48];
             //LeapIndicator is a two-bit code warning of an impending leap second to be inserted/deleted in the last minute of the current day.
             ntpData[0] = 0x1B; //LeapIndicator = 0 (no warning), VersionNum = 3 (IPv4 only), Mode = 3 (Client Mode)
@@ -19,7 +18,7 @@ namespace TradingPlatformCommons
             {
                 socket.ReceiveTimeout = 5000;
                 socket.SendTimeout = 1000;
-                socket.Connect(ntpServer, 123);
+                socket.Connect(NtpServer, 123);
                 socket.Send(ntpData);
                 socket.Receive(ntpData);
                 socket.Close();
@@ -29,15 +28,15 @@ namespace TradingPlatformCommons
             //in NTP short format, in seconds.
             //The bits are allocated as follows: bit 0 indicates the sign (always zero, since delay cannot be negative),
             //bits 1-15 specify integer seconds and bits 16–31 specify fraction, both unsigned.
-            int root2 = (256 * (256 * (256 * ntpData[4] + ntpData[5]) + ntpData[6]) + ntpData[7]);
-            double RootDelay = 1000 * (root2 / 65536.0);
+            int rawRootDelay = (256 * (256 * (256 * ntpData[4] + ntpData[5]) + ntpData[6]) + ntpData[7]);
+            double RootDelay = 1000 * (rawRootDelay / 65536.0);
             LanverelUtility.Output2Trace("Delay = " + RootDelay.ToString() + "ms");
 
             //RootDispersion: The maximum error due to clock frequency tolerance,
             //in NTP short format, in seconds.
             //These two values can be handled the same way as above, in the example in page 21 of RFC 2030.
-            int root5 = (256 * (256 * (256 * ntpData[8] + ntpData[9]) + ntpData[10]) + ntpData[11]);
-            double RootDispersion = 1000 * (root5 / 65536.0);
+            int rawRootDispersion = (256 * (256 * (256 * ntpData[8] + ntpData[9]) + ntpData[10]) + ntpData[11]);
+            double RootDispersion = 1000 * (rawRootDispersion / 65536.0);
             LanverelUtility.Output2Trace("Delay Dispersion = " + RootDispersion.ToString() + "ms");
 
 
