@@ -20,14 +20,14 @@ namespace Lanverel.API.ProtoBufNet
                 string type = reader.ReadString();
                 byte[] paras = reader.ReadBytes(len);
 
-                Type ttype = Type.GetType(type);
-                if (!typeof(pbMessage).IsAssignableFrom(ttype))
+                Type messageType = Type.GetType(type);
+                if (!typeof(pbMessage).IsAssignableFrom(messageType))
                 {
                     throw new InvalidDataException("not a message type: " + type);
                 }
                 using (Stream stream = new MemoryStream(paras, 0, paras.Length))
                 {
-                    msg = (pbMessage)RuntimeTypeModel.Default.Deserialize(stream, null, ttype);
+                    msg = (pbMessage)RuntimeTypeModel.Default.Deserialize(stream, null, messageType);
                 }
             }
             catch (Exception ex) when (!(ex is IOException) && !(ex is ObjectDisposedException))   // a lost link ends the reader's loop
