@@ -3,7 +3,7 @@ using Microsoft.Win32;
 
 namespace PrerequisiteSetup
 {
-	static class VCRedis2010
+	static class VCRedist2010
 	{
 		static void Main(string[] args)
 		{
