@@ -540,6 +540,7 @@ namespace CSharpLib
                     if (marketClient != null)
                     {
                         marketClient.Close();
+                        marketClient = null;
                         itradeAPIListener.OnPriceDisconnected(this);
                     }
                 }
@@ -576,7 +577,7 @@ namespace CSharpLib
                                         bool lockTaken = false;
                                         try
                                         {
-                                            Monitor.Enter(marketStream, ref lockTaken);
+                                            Monitor.Enter(APILock, ref lockTaken);
                                             marketStream.Write(tempBuf, 0, tempBuf.Length);
                                         }
                                         catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException)
@@ -585,7 +586,7 @@ namespace CSharpLib
                                         }
                                         finally
                                         {
-                                            if (lockTaken) Monitor.Exit(marketStream);
+                                            if (lockTaken) Monitor.Exit(APILock);
                                         }
                                     }
 
@@ -689,6 +690,7 @@ namespace CSharpLib
                     if (tradeClient != null)
                     {
                         tradeClient.Close();
+                        tradeClient = null;
                         itradeAPIListener.OnHostDisconnected(this);
                     }
                 }
@@ -725,7 +727,7 @@ namespace CSharpLib
                                         bool lockTaken = false;
                                         try
                                         {
-                                            Monitor.Enter(tradeStream, ref lockTaken);
+                                            Monitor.Enter(APILock, ref lockTaken);
                                             tradeStream.Write(tempBuf, 0, tempBuf.Length);
                                         }
                                         catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException)
@@ -734,7 +736,7 @@ namespace CSharpLib
                                         }
                                         finally
                                         {
-                                            if (lockTaken) Monitor.Exit(tradeStream);
+                                            if (lockTaken) Monitor.Exit(APILock);
                                         }
                                     }
                                     isTradeConnectedByCheck = false;
@@ -975,7 +977,11 @@ namespace CSharpLib
                         else if (DateTime.Now.CompareTo(timeOutOfTrade) > 0 && strTradeMessage.StartsWith("ACKKeepAlive"))
                         {
                             isTradeConnectedByCheck = true;
-                            return;
+                            for (int Index = 0; Index < memStream.Position - 12 - msgLen; Index++)
+                            {
+                                memBuffer[Index] = memBuffer[Index + 12 + msgLen];
+                            }
+                            memStream.Position = memStream.Position - 12 - msgLen;
                         }
                         else
                         {
@@ -1081,6 +1087,11 @@ namespace CSharpLib
                 if (ex.InnerException != null)
                 {
                     Trace.TraceError("{0}\r\n{1}", ex.InnerException.Message, ex.InnerException.StackTrace);
+                }
+                if (client.Connected)   // a message that cannot be read ends the reading: the check connects again
+                {
+                    client.Close();
+                    itradeAPIListener.OnHostDisconnected(this);
                 }
             }
         }
@@ -1506,7 +1517,11 @@ namespace CSharpLib
                         else if (DateTime.Now.CompareTo(timeOutOfMarket) > 0 && strMarketMessage.StartsWith("ACKKeepAlive"))//已经过了上次Keep规定的时间了
                         {
                             isMarketConnectedByCheck = true;
-                            return;
+                            for (int Index = 0; Index < memStream.Position - 12 - msgLen; Index++)
+                            {
+                                memBuffer[Index] = memBuffer[Index + 12 + msgLen];
+                            }
+                            memStream.Position = memStream.Position - 12 - msgLen;
                         }
                         else
                         {
@@ -1565,6 +1580,11 @@ namespace CSharpLib
                 if (ex.InnerException != null)
                 {
                     Trace.TraceError("{0}\r\n{1}", ex.InnerException.Message, ex.InnerException.StackTrace);
+                }
+                if (client.Connected)   // a message that cannot be read ends the reading: the check connects again
+                {
+                    client.Close();
+                    itradeAPIListener.OnPriceDisconnected(this);
                 }
             }
         }

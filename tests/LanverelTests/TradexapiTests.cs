@@ -124,6 +124,12 @@ namespace LanverelTests
             api.DisconnectMarket();
             Assert.True(listener.HostDisconnected.WaitOne(20000));
             Assert.True(listener.PriceDisconnected.WaitOne(20000));
+            // a link left disconnected is not closed and reported again at every check
+            listener.HostDisconnected.Reset();
+            listener.PriceDisconnected.Reset();
+            Thread.Sleep(7000);
+            Assert.False(listener.HostDisconnected.WaitOne(0));
+            Assert.False(listener.PriceDisconnected.WaitOne(0));
         }
 
         [Fact]
@@ -215,8 +221,14 @@ namespace LanverelTests
             }
         }
 
-        // A keepalive answer that comes too late ends the reading; when the link then breaks, the next keepalive
-        // cannot be written, and both links are connected again.
+        static void Send(TcpClient link, string message)
+        {
+            byte[] bytes = Encoding.UTF8.GetBytes("#" + (message.Length + 1).ToString("0000000000") + "#" + message + "\n");
+            link.GetStream().Write(bytes, 0, bytes.Length);
+        }
+
+        // A keepalive answer that comes too late is read past; when the link then breaks, the next keepalive cannot be
+        // written, and both links are connected again. A message that cannot be read ends its link at once.
         [Fact]
         public void LinksBrokenUnderTheKeepAliveAreConnectedAgain()
         {
@@ -228,17 +240,34 @@ namespace LanverelTests
             var api = new Tradexapi(listener, "K", 1);
             api.ConnectTrade("127.0.0.1", 56796);
             api.ConnectMarket("127.0.0.1", 56797);
-            byte[] lateAnswer = Encoding.UTF8.GetBytes("#0000000013#ACKKeepAlive\n");
-            foreach (TcpClient link in new[] { trade.AcceptTcpClient(), market.AcceptTcpClient() })
+            TcpClient tradeLink = trade.AcceptTcpClient(), marketLink = market.AcceptTcpClient();
+            Send(tradeLink, "ACKKeepAlive");
+            Send(marketLink, "ACKKeepAlive");
+            Thread.Sleep(300);
+            Send(tradeLink, "OrderUpdate\u0001ClientOrderID=K-9\u0001Status=Working");
+            Send(marketLink, "PriceUpdate\u0001Contract=SHFE\\rb\\2705");
+            Assert.Equal(OrderStates.Working, listener.NextOrder(o => o.ClientOrderID == "K-9").Status);
+            Assert.True(listener.Prices.TryTake(out _, 10000));
+            foreach (TcpClient link in new[] { tradeLink, marketLink })
             {
-                link.GetStream().Write(lateAnswer, 0, lateAnswer.Length);
-                Thread.Sleep(300);
                 link.LingerState = new LingerOption(true, 0);
                 link.Close();
             }
             Task<TcpClient> tradeAgain = trade.AcceptTcpClientAsync(), marketAgain = market.AcceptTcpClientAsync();
             Assert.True(tradeAgain.Wait(30000));
             Assert.True(marketAgain.Wait(30000));
+
+            listener.HostDisconnected.Reset();
+            listener.PriceDisconnected.Reset();
+            Send(tradeAgain.Result, "OrderUpdate\u0001Quantity");
+            Send(marketAgain.Result, "PriceUpdate\u0001Contract");
+            Assert.True(listener.HostDisconnected.WaitOne(3000));
+            Assert.True(listener.PriceDisconnected.WaitOne(3000));
+            Task<TcpClient> tradeThird = trade.AcceptTcpClientAsync(), marketThird = market.AcceptTcpClientAsync();
+            Assert.True(tradeThird.Wait(30000));
+            Assert.True(marketThird.Wait(30000));
+            tradeThird.Result.Close();
+            marketThird.Result.Close();
             api.DisconnectTrade();
             api.DisconnectMarket();
             tradeAgain.Result.Close();
