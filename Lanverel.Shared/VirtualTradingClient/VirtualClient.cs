@@ -83,6 +83,7 @@ namespace VirtualTradingClient
             m_readyBefore = false;
 
             m_receiveBuffer = new byte[10 * 1024];
+            m_receiveDecoder = Encoding.UTF8.GetDecoder();
             m_messageSoFar = new StringBuilder();
 
             m_exchangeMappings = new Dictionary<string, string>();
@@ -281,8 +282,6 @@ namespace VirtualTradingClient
 
         public ReturnedStatus Login(string userID, string password, string newPassword, int timeout)
         {
-            timeout = 30 * 1000;
-
             lock (m_clientLock)
             {
                 // clear the wait events
@@ -1818,8 +1817,11 @@ namespace VirtualTradingClient
         public pbPriceInfo GetPrice(string exchangeName, string contractName, string contractDate)
         {
             pbPriceInfo prices;
-            if (m_priceData.TryGetValue(new ContractFullName(exchangeName, contractName, contractDate), out prices))
-                return prices;
+            lock (m_clientLock)
+            {
+                if (m_priceData.TryGetValue(new ContractFullName(exchangeName, contractName, contractDate), out prices))
+                    return prices;
+            }
 
             return null;
         }
@@ -1897,6 +1899,7 @@ namespace VirtualTradingClient
 
         bool m_readyBefore;
         byte[] m_receiveBuffer;
+        Decoder m_receiveDecoder;
         StringBuilder m_messageSoFar;
 
         Thread m_hostThread, m_dataThread;
@@ -1984,6 +1987,7 @@ namespace VirtualTradingClient
                             m_downloadDone.Reset();
 
                             m_messageSoFar.Remove(0, m_messageSoFar.Length);
+                            m_receiveDecoder.Reset();
 
                             QueueNetwork(false,false);
                         }
@@ -2014,6 +2018,7 @@ namespace VirtualTradingClient
                             }
                             catch (Exception)
                             {
+                                client.Close();
                                 client = null;
                                 needReconnect = true;  // retry connecting
                             }
@@ -2097,7 +2102,9 @@ namespace VirtualTradingClient
                             while (stream.DataAvailable)
                             {
                                 int bytesRead = stream.Read(m_receiveBuffer, 0, m_receiveBuffer.Length);
-                                m_messageSoFar.Append(Encoding.UTF8.GetString(m_receiveBuffer, 0, bytesRead));
+                                char[] chars = new char[m_receiveDecoder.GetCharCount(m_receiveBuffer, 0, bytesRead)];
+                                m_receiveDecoder.GetChars(m_receiveBuffer, 0, bytesRead, chars, 0);   // a character split between reads is kept for the next
+                                m_messageSoFar.Append(chars);
 
                             }
 
@@ -2597,6 +2604,7 @@ namespace VirtualTradingClient
                                                                 m_hostClient = null;
 
                                                             }
+                                                            dataClient.Close();
                                                             return;
                                                         }
 
@@ -2606,7 +2614,10 @@ namespace VirtualTradingClient
 
                                                         while (recvCount < 8)
                                                         {
-                                                            recvCount += ns.Read(recvBuf, recvCount, 8 - recvCount);
+                                                            int bytesRead = ns.Read(recvBuf, recvCount, 8 - recvCount);
+                                                            if (bytesRead == 0)
+                                                                throw new EndOfStreamException();   // the server closed before the whole answer
+                                                            recvCount += bytesRead;
                                                         }
                                                         int size1 = BitConverter.ToInt32(recvBuf, 0);
                                                         int size2 = BitConverter.ToInt32(recvBuf, 4);
@@ -2615,7 +2626,10 @@ namespace VirtualTradingClient
                                                         recvCount = 0;
                                                         while (recvCount < size)
                                                         {
-                                                            recvCount += ns.Read(recvBuf, recvCount, size - recvCount);
+                                                            int bytesRead = ns.Read(recvBuf, recvCount, size - recvCount);
+                                                            if (bytesRead == 0)
+                                                                throw new EndOfStreamException();
+                                                            recvCount += bytesRead;
                                                         }
 
                                                         // decompress
@@ -3248,7 +3262,7 @@ namespace VirtualTradingClient
                                                     m_dataPort = -1;
                                                     m_hostClient = null;
                                                     QueueLogout();
-                                                    m_tradeAPIListener.AsyncMessageBox("OTC Msg", "OTC user " + m_loginUserID + " relogin failed!");
+                                                    m_tradeAPIListener.AsyncMessageBox("OTC Msg", "OTC user " + m_triedLoginUserID + " relogin failed!");
                                                 }
                                             }
                                             continue;

@@ -53,6 +53,10 @@ namespace VirtualTradingCommons
             string messageContainer = this.GetMessage();
 
             int NoOfEncodedBytes = -1;
+            if (messageContainer == null)   // neither a code nor arguments: nothing to send
+            {
+                return NoOfEncodedBytes;
+            }
 
             try
             {

@@ -8,6 +8,7 @@ using Ionic.Zip;
 using Lanverel.API.ProtoBufNet;
 using pbTradeTally;
 using TradingPlatformCommons;
+using VirtualTradingCommons;
 using Xunit;
 
 namespace LanverelTests
@@ -217,6 +218,13 @@ namespace LanverelTests
             Assert.Equal(new object[] { "T1", true, false }, new object[] { replyCopy.Confirmation.TradeID, replyCopy.RequiredAPITypes.CTPRequired, replyCopy.IsHeartbeatReply });
             Assert.True(pbServerMessage.CreateMessageFromBytes(pbServerMessage.CreateHeartBeatReplyMessage().ToBytes()).IsHeartbeatReply);
             Assert.Null(pbServerMessage.CreateMessageFromBytes(new byte[] { 0xFF, 0xFF, 0xFF }));
+        }
+
+        // An OTC client message with neither a code nor arguments has nothing to send.
+        [Fact]
+        public void EmptyOtcClientMessageHasNoBytes()
+        {
+            Assert.Equal(-1, new ClientNetworkResponse().GetBytes(new byte[256]));
         }
 
         [Fact]

@@ -39,8 +39,8 @@ namespace LanverelTests
                     while (true)
                     {
                         Action next;
+                        Application.DoEvents();     // a message loop runs before the first call, as in Excel
                         if (s_work.TryTake(out next, 20)) next();
-                        else Application.DoEvents();
                     }
                 }) { IsBackground = true };
                 s_excelThread.SetApartmentState(ApartmentState.STA);

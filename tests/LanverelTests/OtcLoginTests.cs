@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -8,6 +9,7 @@ using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using SelvaRia.SSLNet;
 using TradingPlatformCommons.Data;
@@ -62,6 +64,63 @@ namespace LanverelTests
             }
         }
 
+        static void Write(SslSocket link, string text)
+        {
+            link.GetStream().SslWrite(Encoding.UTF8.GetBytes(text));
+        }
+
+        // A host that keeps the login waiting, splits a character between two reads, or whose download ends early:
+        // the caller's login timeout holds, the text is read whole, and the short download connects to the host again.
+        [Fact]
+        public void SlowHostSplitTextAndShortDownload()
+        {
+            SslSocket host = new SslSocket(), data = new SslSocket();
+            BlockingCollection<SslSocket> hosts = SslSocketTests.Listen(host, 9631), downloads = SslSocketTests.Listen(data, 9632);
+            var listener = new RecordingListener();
+            var client = new VirtualClient(listener);
+            client.Connect("127.0.0.1", "9631", "127.0.0.1", "9632");
+            try
+            {
+                SslSocket link;
+                Assert.True(hosts.TryTake(out link, 15000));
+                string message = "<?xml version='1.0' encoding='utf-8' ?><NetworkMsg><Content><ResponseCode>Server_custom_message</ResponseCode>"
+                    + "<ResponseMessage>价格</ResponseMessage></Content></NetworkMsg>";
+                byte[] bytes = Encoding.UTF8.GetBytes(message);
+                int split = Encoding.UTF8.GetByteCount(message.Substring(0, message.IndexOf('价'))) + 1;
+                link.GetStream().SslWrite(bytes.Take(split).ToArray());
+                Thread.Sleep(300);
+                link.GetStream().SslWrite(bytes.Skip(split).ToArray());
+                Assert.Equal("价格", RecordingListener.Next(listener.Messages, m => true));
+
+                Stopwatch watch = Stopwatch.StartNew();
+                Assert.Equal(TradeAPIErrors.API_host_connect_timeout, client.Login("trader1", "pass1", "", 2000).Error);
+                Assert.InRange(watch.ElapsedMilliseconds, 1500, 10000);
+
+                Assert.True(hosts.TryTake(out link, 15000));
+                new Thread(() => client.Login("trader1", "pass1", "", 30 * 1000)) { IsBackground = true }.Start();
+                var read = new StringBuilder();
+                byte[] buffer = new byte[4096];
+                while (!read.ToString().Contains("Client_loggin"))
+                {
+                    read.Append(Encoding.UTF8.GetString(buffer, 0, link.GetStream().Read(buffer, 0, buffer.Length)));
+                }
+                Write(link, "<?xml version='1.0' encoding='utf-8' ?><NetworkMsg><Content><ResponseCode>Server_user_loggin_success</ResponseCode>"
+                    + "<ResponseMessage>SplitMonth=False</ResponseMessage></Content></NetworkMsg>");
+                SslSocket download;
+                Assert.True(downloads.TryTake(out download, 15000));
+                byte[] sizes = BitConverter.GetBytes(100).Concat(BitConverter.GetBytes(0)).Concat(new byte[10]).ToArray();
+                download.GetStream().SslWrite(sizes);
+                download.Close();
+                Assert.True(hosts.TryTake(out link, 15000));
+            }
+            finally
+            {
+                client.Logout();
+                host.Stop();
+                data.Stop();
+            }
+        }
+
         // The login form logs in an OTP user: OTPForm asks for the code; a wrong code is refused, the right one logs in.
         [Fact]
         public void LoginFormAsksForTheOtpCode()
@@ -110,16 +169,16 @@ namespace LanverelTests
 
 namespace LanverelTests
 {
+    [Collection("OTC")]
     public class SslSocketTests
     {
-        // The project's own TLS sides, as the OTC server and VirtualClient join them: text in two TLS records, a link
-        // that breaks mid-message or under a write, and the same socket connecting again to a port where nothing listens.
-        [Fact]
-        public void SslTextAndBrokenLinks()
+        static readonly string Dir = AppDomain.CurrentDomain.BaseDirectory;
+        static readonly X509Certificate Certificate = new X509Certificate(Path.Combine(Dir, "Lanverel.cer"));
+
+        // The project's TLS server side on a port, handing on each authenticated socket.
+        internal static BlockingCollection<SslSocket> Listen(SslSocket server, int port)
         {
-            string dir = AppDomain.CurrentDomain.BaseDirectory;
-            var server = new SslSocket();
-            Assert.True(server.Start(IPAddress.Loopback, 9621, "SelvaRiaServer", Path.Combine(dir, "SelvaRiaServer.pfx")));
+            Assert.True(server.Start(IPAddress.Loopback, port, "SelvaRiaServer", Path.Combine(Dir, "SelvaRiaServer.pfx")));
             var accepted = new BlockingCollection<SslSocket>();
             AsyncCallback accept = null;
             accept = ar =>
@@ -133,11 +192,20 @@ namespace LanverelTests
                 catch (ObjectDisposedException) { }
             };
             server.BeginAccept(accept, null);
-            var certificate = new X509Certificate(Path.Combine(dir, "Lanverel.cer"));
+            return accepted;
+        }
+
+        // The project's own TLS sides, as the OTC server and VirtualClient join them: text in two TLS records, a link
+        // that breaks mid-message or under a write, and the same socket connecting again to a port where nothing listens.
+        [Fact]
+        public void SslTextAndBrokenLinks()
+        {
+            var server = new SslSocket();
+            BlockingCollection<SslSocket> accepted = Listen(server, 9621);
             Func<SslSocket> connect = () =>
             {
                 var socket = new SslSocket();
-                socket.Connect("127.0.0.1", 9621, "SelvaRiaServer", certificate);
+                socket.Connect("127.0.0.1", 9621, "SelvaRiaServer", Certificate);
                 return socket;
             };
 
@@ -169,7 +237,47 @@ namespace LanverelTests
             });
 
             server.Stop();
-            Assert.Throws<SocketException>(() => second.Connect("127.0.0.1", 9621, "SelvaRiaServer", certificate));
+            Assert.Throws<SocketException>(() => second.Connect("127.0.0.1", 9621, "SelvaRiaServer", Certificate));
+        }
+
+        // Through a proxy: the tunnel is asked for with CRLF lines and a Host header; a refused tunnel ends the link
+        // without a handshake. A handshake that outlasts the timeout is given up and its link closed.
+        [Fact]
+        public void RefusedTunnelsAndLateHandshakesCloseTheLink()
+        {
+            var proxy = new TcpListener(IPAddress.Loopback, 9623);
+            proxy.Start();
+            Task<TcpClient> tunnel = proxy.AcceptTcpClientAsync();
+            var client = new SslSocket { ProxyIP = "127.0.0.1", ProxyPort = 9623 };
+            Task connect = Task.Run(() => client.Connect("127.0.0.1", 9621, "SelvaRiaServer", Certificate));
+            NetworkStream stream = tunnel.Result.GetStream();
+            stream.ReadTimeout = 5000;
+            var request = new StringBuilder();
+            while (!request.ToString().EndsWith("\r\n\r\n"))
+            {
+                request.Append((char)stream.ReadByte());
+            }
+            Assert.Equal("CONNECT 127.0.0.1:9621 HTTP/1.1\r\nHost: 127.0.0.1:9621\r\n\r\n", request.ToString());
+            byte[] refusal = Encoding.ASCII.GetBytes("HTTP/1.1 403 Forbidden\r\n\r\n");
+            stream.Write(refusal, 0, refusal.Length);
+            Assert.Equal(-1, stream.ReadByte());
+            Assert.IsType<SocketException>(Assert.ThrowsAny<AggregateException>(() => connect.Wait()).InnerException);
+
+            Task<TcpClient> silent = proxy.AcceptTcpClientAsync();
+            int timeout = SslSocket.AuthTimeout;
+            SslSocket.AuthTimeout = 1000;
+            try
+            {
+                Assert.Throws<SocketException>(() => new SslSocket().Connect("127.0.0.1", 9623, "SelvaRiaServer", Certificate));
+            }
+            finally
+            {
+                SslSocket.AuthTimeout = timeout;
+            }
+            stream = silent.Result.GetStream();
+            stream.ReadTimeout = 5000;
+            while (stream.ReadByte() >= 0) { }     // the client's hello, then the end of the link
+            proxy.Stop();
         }
     }
 }

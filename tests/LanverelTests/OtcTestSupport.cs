@@ -48,13 +48,14 @@ namespace LanverelTests
         public readonly BlockingCollection<pbOrderInfo> Orders = new BlockingCollection<pbOrderInfo>();
         public readonly BlockingCollection<pbFillInfo> Fills = new BlockingCollection<pbFillInfo>();
         public readonly BlockingCollection<List<string>> Accounts = new BlockingCollection<List<string>>();
+        public readonly BlockingCollection<string> Messages = new BlockingCollection<string>();
 
         public void OnPriceUpdated(pbPriceInfo priceUpdate) { Prices.Add(priceUpdate); }
         public void OnOrderUpdated(pbOrderInfo orderUpdate, string prevOrderID) { Orders.Add(orderUpdate.GetCopy()); }
         public void OnFillUpdated(pbFillInfo fillUpdate, pbOrderInfo order) { Fills.Add(fillUpdate); }
         public void OnTraderAccountsUpdated(List<string> accounts) { Accounts.Add(accounts); }
         public void OnNetworkStatusChanged(bool isTradeConnected, bool isPriceConnected) { }
-        public void AsyncMessageBox(string caption, string text) { }
+        public void AsyncMessageBox(string caption, string text) { Messages.Add(text); }
         public void OnForceLogout() { }
 
         public pbOrderInfo NextOrder(Func<pbOrderInfo, bool> match)

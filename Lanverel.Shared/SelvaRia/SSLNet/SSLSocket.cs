@@ -80,7 +80,8 @@ namespace SelvaRia.SSLNet
             {
                 tcpClient = new TcpClient(proxyIp, proxyPort);
                 var proxyStream = tcpClient.GetStream();
-                byte[] request = System.Text.Encoding.ASCII.GetBytes("CONNECT " + destinIP + ":" + destinPort.ToString() + " HTTP/1.1" + "\n" + "\n");
+                byte[] request = System.Text.Encoding.ASCII.GetBytes("CONNECT " + destinIP + ":" + destinPort.ToString() + " HTTP/1.1" + "\r\n"
+                    + "Host: " + destinIP + ":" + destinPort.ToString() + "\r\n" + "\r\n");
                 proxyStream.Write(request, 0, request.Length);
                 string response = new System.IO.StreamReader(proxyStream).ReadLine();
                 if (response.Contains("200"))
@@ -206,6 +207,7 @@ namespace SelvaRia.SSLNet
             _clientCertFileName = clientCertFileName;
 
             ManualResetEvent mre = new ManualResetEvent(false);
+            bool timedOut = false;
 
             ThreadPool.QueueUserWorkItem(
             obj =>
@@ -236,6 +238,8 @@ namespace SelvaRia.SSLNet
                         else
                         {
                             System.Diagnostics.Trace.WriteLine("SSLSocket: connect failed. reason: " + proxyConnectionResult);
+                            Close();
+                            throw new SocketException();    // no handshake through a tunnel the proxy refused
                         }
                     }
 
@@ -245,11 +249,23 @@ namespace SelvaRia.SSLNet
                 {
                 }
 
-                mre.Set();
+                lock (mre)
+                {
+                    if (timedOut)
+                    {
+                        Close();    // the caller gave up waiting: nobody uses this connection
+                    }
+                    mre.Set();
+                }
             }, null);
 
             if (!mre.WaitOne(AuthTimeout))
             {
+                lock (mre)
+                {
+                    timedOut = true;
+                }
+                Close();
                 throw new SocketException();
             }
             if (_stream == null)
