@@ -75,6 +75,7 @@ namespace TradingPlatformCommons
                         Logger.LogText("Mutex was abandoned by a previous process, but we have it now.");
                         initializeFileMonitor(fileDirectoryToMonitor, directoriesToExclude);
                     }
+                    Thread.Sleep(Timeout.Infinite);     // the mutex is this thread's: it holds it until the process ends
 
                 })
                 {

@@ -216,17 +216,20 @@ namespace TradingPlatformCommons
         {
             try
             {
-                foreach (LanverelLogger tl in _loggers.Values)
+                lock (_loggers)
                 {
-                    // the logger has to be in a level less than or equal to message's level to write the message
-                    if (level >= tl.Level)
+                    foreach (LanverelLogger tl in _loggers.Values)
                     {
-                        string line = s;
-                        if (tl.DoLogTime)
-                            line = DateTime.Now.ToString("MM-dd HH:mm:ss.fff") + " " + line;
-                        if (tl.DoLogLogLevel)
-                            line = level.ToString() + "\x01" + line;
-                        tl.ThreadSafeWriter.WriteLine(line);
+                        // the logger has to be in a level less than or equal to message's level to write the message
+                        if (level >= tl.Level)
+                        {
+                            string line = s;
+                            if (tl.DoLogTime)
+                                line = DateTime.Now.ToString("MM-dd HH:mm:ss.fff") + " " + line;
+                            if (tl.DoLogLogLevel)
+                                line = level.ToString() + "\x01" + line;
+                            tl.ThreadSafeWriter.WriteLine(line);
+                        }
                     }
                 }
             }
@@ -354,6 +357,7 @@ namespace TradingPlatformCommons
             var zip = ZipFile.Read("BrokerInfoNewCTP");
             zip.Password = "<zip-password>";
             zip["BrokerInfo.xml"].Extract(ms);
+            zip.Dispose();
             ms.Seek(0, SeekOrigin.Begin);
             StreamReader sr = new StreamReader(ms);
 

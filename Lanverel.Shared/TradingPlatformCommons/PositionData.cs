@@ -399,6 +399,7 @@ namespace TradingPlatformCommons
         public void Clear()
         {
             Positions.Clear();
+            orderID2WorkingLots.Clear();
         }
 
         /// <summary>
@@ -481,7 +482,7 @@ namespace TradingPlatformCommons
                 }
                 set
                 {
-                    LogText("[position] " + PrintableKey + " LastUpdateTimeOfSolidPosition changes from " + _lastUpdateTimeOfSolidPosition + " to " + value.ToString("hhmmss.fff"));
+                    LogText("[position] " + PrintableKey + " LastUpdateTimeOfSolidPosition changes from " + _lastUpdateTimeOfSolidPosition + " to " + value.ToString("HHmmss.fff"));
                     _lastUpdateTimeOfSolidPosition = value;
                 }
             }

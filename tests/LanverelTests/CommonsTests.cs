@@ -8,6 +8,8 @@ using Ionic.Zip;
 using Lanverel.API.ProtoBufNet;
 using pbTradeTally;
 using TradingPlatformCommons;
+using CommodityName = TradingPlatformCommons.Data.CommodityName;
+using ContractFullName = TradingPlatformCommons.Data.ContractFullName;
 using VirtualTradingCommons;
 using Xunit;
 
@@ -31,6 +33,48 @@ namespace LanverelTests
             Assert.Contains("ERROR\u0001error-7f3a", text);
             Assert.Contains("DEBUG\u0001debug-7f3a", text);
             Assert.Contains("\"Contract\": \"cu-7f3a\"", text);
+        }
+
+        // Contract and commodity names are keys whatever their case, also under a culture with its own upper case (Turkish i).
+        [Fact]
+        public void NamesAreKeysWhateverTheirCase()
+        {
+            System.Globalization.CultureInfo culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("tr-TR");
+            try
+            {
+                var prices = new Dictionary<ContractFullName, int> { { new ContractFullName("SHFE", "ni", "2705"), 1 } };
+                Assert.True(prices.ContainsKey(new ContractFullName("shfe", "NI", "2705")));
+                var commodities = new HashSet<CommodityName> { new CommodityName("DCE", "i") };
+                Assert.Contains(new CommodityName("DCE", "I"), commodities);
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
+        // Loggers added while another thread logs lose none of its lines.
+        [Fact]
+        public void LoggingGoesOnWhileLoggersAreAdded()
+        {
+            var writer = new StringWriter();
+            LanverelUtility.AddLogger(writer, LogLevel.INFO, false);
+            bool logging = true;
+            var adding = new System.Threading.Thread(() =>
+            {
+                for (int i = 0; i < 3000 && logging; i++)
+                {
+                    LanverelUtility.AddLogger(new StringWriter(), LogLevel.ERROR);
+                    System.Threading.Thread.SpinWait(2000);
+                }
+            });
+            adding.Start();
+            for (int i = 0; i < 10000; i++) LanverelUtility.Log("line-5c1e");
+            logging = false;
+            adding.Join();
+            LanverelUtility.FlushLog();
+            Assert.Equal(10000, writer.ToString().Split('\n').Count(l => l.StartsWith("line-5c1e")));
         }
 
         [Fact]

@@ -1,4 +1,7 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using CTPPositionStore;
 using Lanverel.API.ProtoBufNet;
 using TradingPlatformCommons;
@@ -127,6 +130,25 @@ namespace LanverelTests
             close.AmountFilled = 1;
             Assert.True(data.Update(close));
             Assert.Equal(3, p.ClosableCPosition);
+
+            // after a clear, a close order's next update counts its working lots in the new position
+            Assert.True(data.Update(Order("O4", OrderStates.Working, 2, 0)));
+            data.Clear();
+            p = data.Update(Copper, OrderSides.Buy, PositionType.Speculate, 3, 2, 0, 0, 76000, 0, 0);
+            Assert.True(data.Update(Order("O4", OrderStates.Working, 2, 1)));
+            Assert.Equal(1, p.ClosableCTPosition);
+        }
+
+        // The log tells an afternoon update of the solid position from a morning one.
+        [Fact]
+        public void SolidPositionTimeIsLoggedOnA24HourClock()
+        {
+            string logs = Path.Combine(Path.GetTempPath(), "lanverel-pos-" + Guid.NewGuid().ToString("N"));
+            var log = new ModuleTextFileLog(logs, "Pos_", -1, true, "yyMMdd_HHmmssfff", 4000);
+            PositionData.Position p = new PositionData(log).Update(Copper, OrderSides.Buy, PositionType.Speculate, 1, 0, 0, 0, 76000, 0, 0);
+            p.LastUpdateTimeOfSolidPosition = new DateTime(2027, 1, 4, 15, 30, 0);
+            log.Flush();
+            Assert.Contains(" to 153000.000", ClientStartTests.ReadShared(Directory.GetFiles(logs).Single()));
         }
 
         [Fact]

@@ -20,11 +20,7 @@ namespace Lanverel.API
         public EncryptedStream(Stream innerStream, AesManaged aes, ICryptoTransform decryptor, bool leaveInnerStreamOpen)
         {
             InnerStream = innerStream;
-            AES = new AesManaged()
-            {
-                Key = aes.Key,
-                IV = aes.IV,
-            };
+            AES = aes;  // released with the stream
             Decryptor = decryptor;
             Closed = false;
             LeaveInnerStreamOpen = leaveInnerStreamOpen;
@@ -365,6 +361,7 @@ namespace Lanverel.API
                         throw new Exception();
                     }
                 }
+                aesClientNegotiated.Dispose();
                 return new EncryptedStream(innerStream, aes, aes.CreateDecryptor(), false);
             }
             catch

@@ -14,7 +14,7 @@ namespace TradingPlatformCommons.Data
         }
         public override int  GetHashCode()
         {
-            return ExchangeName.ToUpper().GetHashCode() ^ ContractName.ToUpper().GetHashCode();
+            return StringComparer.OrdinalIgnoreCase.GetHashCode(ExchangeName) ^ StringComparer.OrdinalIgnoreCase.GetHashCode(ContractName);
         }
         public override bool Equals (Object obj)
         {
@@ -47,7 +47,7 @@ namespace TradingPlatformCommons.Data
 
         public override int GetHashCode()
         {
-            return ExchangeName.ToUpper().GetHashCode() ^ ContractName.ToUpper().GetHashCode() ^ ContractDate.ToUpper().GetHashCode();
+            return StringComparer.OrdinalIgnoreCase.GetHashCode(ExchangeName) ^ StringComparer.OrdinalIgnoreCase.GetHashCode(ContractName) ^ StringComparer.OrdinalIgnoreCase.GetHashCode(ContractDate);
         }
 
         public override bool Equals(Object obj)

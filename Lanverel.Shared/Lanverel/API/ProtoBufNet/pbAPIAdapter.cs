@@ -61,8 +61,9 @@ namespace Lanverel.API.ProtoBufNet
 
             Console.WriteLine("API {0}: stopped.", APIID);
 
-            m_Server.Stop();
-            m_Server = null;
+            TcpListener server = m_Server;
+            m_Server = null;    // cleared first, so that a session ending now does not accept on the stopped listener
+            server.Stop();
             if (m_Master != null)
             {
                 m_Master.Close();   // ends the session's reader

@@ -27,7 +27,15 @@ namespace Lanverel.API.ProtoBufNet
 
                 m_Client = new TcpClient();
 
-                m_Client.Connect(new IPEndPoint(IPAddress.Parse(IP), port));
+                try
+                {
+                    m_Client.Connect(new IPEndPoint(IPAddress.Parse(IP), port));
+                }
+                catch
+                {
+                    m_Client.Close();
+                    throw;
+                }
             }
         }
 
@@ -131,18 +139,21 @@ namespace Lanverel.API.ProtoBufNet
 
         public void SendMessage(pbMessage message, string receiverAPIID)
         {
-            try
+            lock (m_Clients)
             {
-                if (!m_Clients.ContainsKey(receiverAPIID))
+                try
                 {
-                    return;
+                    if (!m_Clients.ContainsKey(receiverAPIID))
+                    {
+                        return;
+                    }
+                    pbMessageAdapter.Write(m_Clients[receiverAPIID].m_Client.GetStream(), message);
+                    Console.WriteLine("Master: send message {0} OK.", message.GetType().ToString());
                 }
-                pbMessageAdapter.Write(m_Clients[receiverAPIID].m_Client.GetStream(), message);
-                Console.WriteLine("Master: send message {0} OK.", message.GetType().ToString());
-            }
-            catch (Exception ex)
-            {
-                Console.WriteLine("Master: {0}.", ex.Message);
+                catch (Exception ex)
+                {
+                    Console.WriteLine("Master: {0}.", ex.Message);
+                }
             }
         }
 
