@@ -236,7 +236,7 @@ namespace ExcelPriceRTD
         public static void Disconnect(string apiID)
         {
             MTTrade outMTtrade;
-            if (dicApis.TryGetValue(apiID, out outMTtrade))
+            if (dicApis.TryRemove(apiID, out outMTtrade))    // the key ends with its link: the timer no longer calls back for it
             {
                 outMTtrade.DisconnectTrade(apiID);
             }
@@ -580,6 +580,7 @@ namespace ExcelPriceRTD
                             }
                             catch (Exception)
                             {
+                                Trace.WriteLine("Cause some exception in VBA orders");
                                 mttrade.VBAOrderFunction = null;
                                 break;
                             }

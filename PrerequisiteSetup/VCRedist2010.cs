@@ -1,3 +1,5 @@
+using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using Microsoft.Win32;
 
@@ -9,8 +11,11 @@ namespace PrerequisiteSetup
 		{
 			const int requiredBld = 40219;
 
-			var vs2010install = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\WOW6432Node\Microsoft\VisualStudio\10.0\VC\Runtimes\x86", "Bld", null);
-			var vs2010redist = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\WOW6432Node\Microsoft\VisualStudio\10.0\VC\VCRedist\x86", "Bld", null);
+			// 32-bit Windows has no WOW6432Node: the runtime is recorded under SOFTWARE itself
+			var vs2010install = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\WOW6432Node\Microsoft\VisualStudio\10.0\VC\Runtimes\x86", "Bld", null)
+				?? Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\VisualStudio\10.0\VC\Runtimes\x86", "Bld", null);
+			var vs2010redist = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\WOW6432Node\Microsoft\VisualStudio\10.0\VC\VCRedist\x86", "Bld", null)
+				?? Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\VisualStudio\10.0\VC\VCRedist\x86", "Bld", null);
 
 			if (vs2010install is int && (int)vs2010install >= requiredBld)
 			{
@@ -30,8 +35,17 @@ namespace PrerequisiteSetup
 				}
 			};
 
-			process.Start();
-			process.WaitForExit();
+			try
+			{
+				process.Start();
+				process.WaitForExit();
+			}
+			catch (Win32Exception ex)
+			{
+				// the elevation was declined or the installer is missing: the runtime is not installed
+				Console.WriteLine(ex.Message);
+				Environment.ExitCode = 1;
+			}
 		}
 	}
 }

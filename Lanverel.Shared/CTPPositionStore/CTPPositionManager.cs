@@ -597,7 +597,9 @@ namespace CTPPositionStore {
 							}
 						}
 						position.ClosedPL[isHedge]+= closedPL;
-						position.RecomputePosition(toMatch, isHedge);
+						foreach (HedgeType hedgeType in Enum.GetValues(typeof(HedgeType))) {
+							position.RecomputePosition(toMatch, hedgeType);   // the match of any type may have closed lots of another hedge type
+						}
 					} // else of fill open or close
 				} // lock
 			} catch (Exception ex) {

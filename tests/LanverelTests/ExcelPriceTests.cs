@@ -163,6 +163,7 @@ namespace LanverelTests
                 Assert.Equal("Sent", ExcelFunctionWrapper.CancelOrder(api, id));
                 Callback("short order Cancelled|" + id);
                 ExcelFunctionWrapper.Disconnect(api);
+                Assert.Equal("apiId error", ExcelFunctionWrapper.AddOrder(api, "8002", "SHFE", "cu", "2702", "Limit", "B", 1, "1", "", "Open", "S"));
             });
         }
     }

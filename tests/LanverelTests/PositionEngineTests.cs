@@ -65,6 +65,20 @@ namespace LanverelTests
             Assert.Contains("SHFE\\cu\\2702", m.GetActivePositions());
         }
 
+        // A close of more than the open lots of its own hedge type closes the other type's lots, which no longer count as open.
+        [Fact]
+        public void CloseBeyondItsHedgeTypeClosesTheOtherType()
+        {
+            var m = new CTPPositionManager();
+            m.AddInstrument("DCE", "i", "2705", 100, null, false);
+            m.FillReceived(1, null, SpreadType.simple, FillDateType.normal, "DCE", "i", "2705", BuyOrSell.buy, OpenOrClose.open, 1, 800, 800, null, null, null, false, HedgeType.speculation, true);
+            m.FillReceived(2, null, SpreadType.simple, FillDateType.normal, "DCE", "i", "2705", BuyOrSell.buy, OpenOrClose.open, 2, 800, 800, null, null, null, false, HedgeType.hedge, true);
+            m.FillReceived(3, null, SpreadType.simple, FillDateType.normal, "DCE", "i", "2705", BuyOrSell.sell, OpenOrClose.close, 3, 810, 810, null, null, null, false, HedgeType.speculation, true);
+            int buys, sells, prevBuys, prevSells;
+            m.GetTotalOpenPosition("DCE", "i", "2705", HedgeType.hedge, out buys, out sells, out prevBuys, out prevSells);
+            Assert.Equal(new[] { 0, 0 }, new[] { buys, sells });
+        }
+
         // A spread bought through its legs, then one leg closed: the spread is gone and the other leg stays as an outright.
         [Fact]
         public void SpreadOpenAndTheCloseOfOneLeg()

@@ -104,6 +104,10 @@ namespace Lanverel.Trader.Dbms.Dao
         }
         public STRelatedOrder Add(string sTOrderID, string orderID, string userData, string rootOrderID)
         {
+            if (_se == null)
+            {
+                return null;
+            }
             STRelatedOrder relatedOrder = null;
             XpoSessionThread.DoWork(() => relatedOrder = new STRelatedOrder(_se) { STOrderID = sTOrderID, OrderID = orderID, Date = Convert.ToString(DateTime.Now), UserData = userData, RootOrderID = rootOrderID }
                              );

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Threading;
@@ -70,11 +71,18 @@ namespace WlmTrader.Controls.Forms
                     ? "OTC: logged in, accounts " + string.Join(", ", m_otcClient.GetTraderAccounts())
                     : "OTC: login refused, " + status.Error + (string.IsNullOrEmpty(status.Message) ? "" : " (" + status.Message + ")");
                 LanverelUtility.Log(text, LogLevel.INFO);
-                BeginInvoke((MethodInvoker)(() =>
+                try
                 {
-                    m_status.Text = text;
-                    m_login.Enabled = !status.IsSuccess;
-                }));
+                    BeginInvoke((MethodInvoker)(() =>
+                    {
+                        m_status.Text = text;
+                        m_login.Enabled = !status.IsSuccess;
+                    }));
+                }
+                catch (InvalidOperationException)
+                {
+                    // the form was closed while the login waited: there is nothing to show the result in
+                }
             }) { IsBackground = true }.Start();
         }
     }
