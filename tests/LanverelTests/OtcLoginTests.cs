@@ -64,11 +64,6 @@ namespace LanverelTests
             }
         }
 
-        static void Write(SslSocket link, string text)
-        {
-            link.GetStream().SslWrite(Encoding.UTF8.GetBytes(text));
-        }
-
         // A host that keeps the login waiting, splits a character between two reads, or whose download ends early:
         // the caller's login timeout holds, the text is read whole, and the short download connects to the host again.
         [Fact]
@@ -104,8 +99,8 @@ namespace LanverelTests
                 {
                     read.Append(Encoding.UTF8.GetString(buffer, 0, link.GetStream().Read(buffer, 0, buffer.Length)));
                 }
-                Write(link, "<?xml version='1.0' encoding='utf-8' ?><NetworkMsg><Content><ResponseCode>Server_user_loggin_success</ResponseCode>"
-                    + "<ResponseMessage>SplitMonth=False</ResponseMessage></Content></NetworkMsg>");
+                link.GetStream().SslWrite(Encoding.UTF8.GetBytes("<?xml version='1.0' encoding='utf-8' ?><NetworkMsg><Content>"
+                    + "<ResponseCode>Server_user_loggin_success</ResponseCode><ResponseMessage>SplitMonth=False</ResponseMessage></Content></NetworkMsg>"));
                 SslSocket download;
                 Assert.True(downloads.TryTake(out download, 15000));
                 byte[] sizes = BitConverter.GetBytes(100).Concat(BitConverter.GetBytes(0)).Concat(new byte[10]).ToArray();
