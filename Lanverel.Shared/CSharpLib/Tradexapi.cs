@@ -964,7 +964,7 @@ namespace CSharpLib
                         string strTradeMessage = Encoding.UTF8.GetString(memBuffer, 12, msgLen - 1);//信息转换为字符串
 
                         #region [ Process the trade messages
-                        if (DateTime.Now.CompareTo(timeOutOfTrade) <= 0 && strTradeMessage.StartsWith("ACKKeepAlive"))
+                        if (strTradeMessage.StartsWith("ACKKeepAlive"))
                         {
 
                             isTradeConnectedByCheck = true;
@@ -973,15 +973,6 @@ namespace CSharpLib
                                 memBuffer[Index] = memBuffer[Index + 12 + msgLen];
                             }
                             memStream.Position = memStream.Position - 12 - msgLen;//当前的MemoryStream的索引
-                        }
-                        else if (DateTime.Now.CompareTo(timeOutOfTrade) > 0 && strTradeMessage.StartsWith("ACKKeepAlive"))
-                        {
-                            isTradeConnectedByCheck = true;
-                            for (int Index = 0; Index < memStream.Position - 12 - msgLen; Index++)
-                            {
-                                memBuffer[Index] = memBuffer[Index + 12 + msgLen];
-                            }
-                            memStream.Position = memStream.Position - 12 - msgLen;
                         }
                         else
                         {
@@ -1504,7 +1495,7 @@ namespace CSharpLib
 
                         #region process the market messages
                         string strMarketMessage = Encoding.UTF8.GetString(memBuffer, 12, msgLen - 1);//信息转换为字符串
-                        if (DateTime.Now.CompareTo(timeOutOfMarket) <= 0 && strMarketMessage.StartsWith("ACKKeepAlive"))
+                        if (strMarketMessage.StartsWith("ACKKeepAlive"))
                         {
                             isMarketConnectedByCheck = true;
                             for (int Index = 0; Index < memStream.Position - 12 - msgLen; Index++)
@@ -1513,15 +1504,6 @@ namespace CSharpLib
                             }
                             memStream.Position = memStream.Position - 12 - msgLen;//当前的MemoryStream的索引
 
-                        }
-                        else if (DateTime.Now.CompareTo(timeOutOfMarket) > 0 && strMarketMessage.StartsWith("ACKKeepAlive"))//已经过了上次Keep规定的时间了
-                        {
-                            isMarketConnectedByCheck = true;
-                            for (int Index = 0; Index < memStream.Position - 12 - msgLen; Index++)
-                            {
-                                memBuffer[Index] = memBuffer[Index + 12 + msgLen];
-                            }
-                            memStream.Position = memStream.Position - 12 - msgLen;
                         }
                         else
                         {
